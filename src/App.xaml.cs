@@ -1,4 +1,3 @@
-using harmonizer_mobile.Models;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
@@ -6,6 +5,7 @@ using Microsoft.Maui.Graphics.Text;
 
 
 #if ANDROID
+using harmonizer_mobile.Models;
 using Android;
 using harmonizer_mobile.Platforms.Android.Recording;
 #endif

@@ -1,3 +1,4 @@
+#if ANDROID
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
@@ -17,3 +18,4 @@ using Android.Net.Wifi;
 using Android.Hardware.Camera2.Params;
 using Android.Icu.Number;
 using Android.Icu.Util;
+#endif

@@ -1,3 +1,4 @@
+#if ANDROID
 using Android.App;
 using Android.Media.Audiofx;
 using harmonizer_mobile.Platforms.Android;
@@ -11,6 +12,7 @@ using static harmonizer_mobile.HPS;
 using static harmonizer_mobile.harmonica_base_functions;
 using static harmonizer_mobile.MainPage;
 using static harmonizer_mobile.GlobalDefinitions;
+#endif
 
 namespace harmonizer_mobile
 {

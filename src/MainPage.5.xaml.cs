@@ -8,7 +8,9 @@ using FluentFTP;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Accessibility;
+#if ANDROID
 using Android.Media.Projection;
+#endif
 using System.Text.Json;
 using static System.Net.WebRequestMethods;
 using Microsoft.Maui.Graphics;

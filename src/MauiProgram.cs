@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using TeldaZo.Gui;
+using harmonizer_mobile.Platforms.Android.Recording;
 using System;
 
 namespace harmonizer_mobile

@@ -223,7 +223,7 @@ namespace harmonizer_mobile
 
     //-----------------------------------------------------------------
     // MCMC Datafile - format
-    public class SampledValsClass
+    public class PgmlSampleClass : CalculatedValsClass
     {
         public double[] Values;
         public double PriorProb;
@@ -239,11 +239,22 @@ namespace harmonizer_mobile
         public double[] DiagnosticsStableProbs;
         public double[] DiagnosticsChatterFreqProbs;
 
-        public CalculatedValsClass CalculatedValues;
-
-        public SampledValsClass()
+        // The lobe (CalculatedValsClass) stays null until PgmlStabilityLobe computes it.
+        public PgmlSampleClass(double[] values)
         {
-            CalculatedValues = null;
+            Values = values;
+        }
+
+        /// <summary>
+        /// Deep copy; copying a sample onto itself leaves it as it was.
+        /// </summary>
+        public void Copy(PgmlSampleClass s)
+        {
+            foreach (var field in typeof(PgmlSampleClass).GetFields())
+            {
+                object value = field.GetValue(s);
+                field.SetValue(this, value is Array a ? a.Clone() : value);
+            }
         }
     };
 

@@ -1445,4 +1445,28 @@ namespace harmonizer_mobile
             Four1(DataArray, -1);
         }
     }
+    public enum TypeOfFilter
+    {
+        Lowpass = 1,
+        Highpass = 2,
+        Bandpass = 3,
+        Bandstop = 4
+    }
+
+    public enum FilterStatus
+    {
+        LoadFilterOff = 0,
+        LoadFilterOn = 1
+    }
+
+    /// <summary>
+    /// ChannelIntegrate codes; 0 leaves the spectrum as it is.
+    /// </summary>
+    public enum Integration
+    {
+        IntegratedDividede = 1,
+        DoubleIntegratedDivided = 2,
+        Differentiated = 3,
+        DoubleDifferentiated = 4
+    }
 }

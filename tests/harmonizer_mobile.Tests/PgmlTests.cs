@@ -1,0 +1,62 @@
+using harmonizer_mobile;
+using Xunit;
+
+namespace harmonizer_mobile.Tests;
+
+public class PgmlTests
+{
+    internal static PgmlEngine ZeroCovarianceEngine(int samples = 3)
+    {
+        var engine = new PgmlEngine();
+        engine.Settings.SampleCount = samples;
+        engine.Settings.RpmMin = 5000;
+        engine.Settings.RpmMax = 18000;
+        engine.Settings.ApMax = 0.01;
+        var material = new MaterialParams { Ks = 6e8, ForceAngle = 22 };
+        var modes = new ModalParams();
+        modes.XModes = new ModeShape[1];
+        modes.XModes[0].Frequency = 1300;
+        modes.XModes[0].Stiffness = 6.6e6;
+        modes.XModes[0].Damping = 0.05;
+        engine.Init(material, modes, 0.005);
+        int n = engine.PriorDist.Mean.Length;
+        engine.PriorDist = new PgmlEngine.Distribution_MVN_Truncated(engine.PriorDist.Mean, new double[n, n],
+            new double[n], Enumerable.Repeat(double.MaxValue, n).ToArray());
+        return engine;
+    }
+
+    [Fact]
+    public void ZeroCovariancePriorGivesAStepLobeAndProposesATestBelowIt()
+    {
+        var engine = ZeroCovarianceEngine();
+        var runs = new[] { new PgmlRunClass(), new PgmlRunClass() };
+
+        engine.CuttingTestInit(0, runs, engine.Settings, null, null, null, null, null, null, null, null, null);
+        engine.CalcShadedLobes(runs[0]);
+
+        var lobes = runs[0].ShadedLobes;
+        var limit = runs[0].Samples[0].StabMap;
+        for (int i = 0; i < lobes.GetLength(0); i++)
+            for (int j = 0; j < lobes.GetLength(1); j++)
+                Assert.Equal(j < limit[i] ? 1.0 : 0.0, lobes[i, j]);
+
+        int rpmIndex = (int)Math.Round((runs[0].RPM - 5000) / (13000.0 / 200));
+        int depthIndex = (int)Math.Round(runs[0].Ap / (0.01 / 100));
+        Assert.True(runs[0].Ap > 0);
+        Assert.True(depthIndex < limit[rpmIndex]);
+    }
+
+    [Fact]
+    public void ShadedLobesWeighSamplesByTheirWeight()
+    {
+        var engine = new PgmlEngine();
+        engine.Settings.ApSteps = 4;
+        var run = new PgmlRunClass();
+        run.Samples.Add(new PgmlSampleClass(new double[8]) { Weight = 3, StabMap = new double[] { 4 } });
+        run.Samples.Add(new PgmlSampleClass(new double[8]) { Weight = 1, StabMap = new double[] { 2 } });
+
+        engine.CalcShadedLobes(run);
+
+        Assert.Equal(new double[] { 1, 1, 0.75, 0.75 }, Enumerable.Range(0, 4).Select(j => run.ShadedLobes[0, j]));
+    }
+}
