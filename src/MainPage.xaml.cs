@@ -17,6 +17,139 @@ namespace harmonizer_mobile
 {
     public partial class MainPage : ContentPage
     {
+        public enum Parameters
+        {
+            SpindleSpeed = 1,
+            SpindleSpeed2 = 2,
+            Cutters = 3,
+            Feedrate = 4,
+            Diametor = 5,
+            Material = 6,
+            RecordLength = 7,
+            ThresholdMethod = 8,
+            ChatterThreshold = 9,
+            Recap = 27,
+            Recap2 = 28,
+            Recap3 = 29,
+            Recap4 = 30,
+            Recap5 = 31,
+            Recap6 = 32,
+            Recap7 = 33,
+            Parameter11 = 34,
+            Parameter12 = 35,
+            Parameter13 = 36
+        };
+
+        // Runs of one series; run Num is the current one.
+        public const int MaxRegulations = 10;
+        public MillingParams[] MP;
+        public ChatterParams[] CP;
+        public SoundParams[] SP;
+        public ToolParams[] Tool;
+        public HolderParams[] Holder;
+        public MachineParams[] Machine;
+        public MaterialParams[] Material;
+        public PgmlRunClass[] PgmlRuns;
+
+        public HarmonizerParams HP;
+        public BackgroundFilters BF;
+        public PgmlEngine Pgml;
+        public HarmonizerPreferenceParams PreferencesParams;
+        public MicrophoneParams Mike;
+        private readonly IRecordingService recordingService;
+        private readonly DeviceOrientationService deviceOrientationService;
+        private DeviceOrientation deviceOrientation;
+
+        public int Num;
+        public States State, StateBeforePlaying;
+        public int Parameter;
+        public double ParameterValue;
+        public int ParameterDecimal = -1;  // -1 no point, 0 point typed, 1..4 decimals typed
+        public int ParameterEditing;
+        public int MyFeedrate = 1;
+        public int RestartFlag, FileSaved, Recording, Playing, AnalyzeIndex, PreSpeed, PeakEstimation;
+        public string FileName = "";
+        public string SendFileFull = "", SendFileShort = "";
+        public double Time, PlayTime, PeakPercentage, MarkerFrequency, MarkerMagnitude;
+        public int[] AlarmChatter, AlarmResonance;
+        public double[] FFT_Raw, FFT_RawB, FFT_Chatter, FFT_Resonance;
+        private bool _isShiftButtonOn;
+        private string _defaultFolderName = "Harmonizer";
+        private string _defaultFileName = "Default.hr4";
+        // Kept for the analysis, not shown.
+        public int NominalSpindleSpeed, GoodToGo, LastReadPosition, RecordingHasWrapped, RecordingBlockToSave;
+        public string LastStatus;
+        public double[] ChanZ;
+        public double ChatterPercent, PeakMagnitude, ToothPassingMagnitude, ToothPassingFrequency;
+
+        public MainPage(IRecordingService recordingService)
+        {
+            InitializeComponent();
+            this.recordingService = recordingService;
+
+            MP = new MillingParams[MaxRegulations];
+            CP = new ChatterParams[MaxRegulations];
+            SP = new SoundParams[MaxRegulations];
+            Tool = new ToolParams[MaxRegulations];
+            Holder = new HolderParams[MaxRegulations];
+            Machine = new MachineParams[MaxRegulations];
+            Material = new MaterialParams[MaxRegulations];
+            PgmlRuns = new PgmlRunClass[MaxRegulations];
+            AlarmChatter = new int[10];
+            AlarmResonance = new int[10];
+            ResetEverything();
+
+            PreferencesParams = new HarmonizerPreferenceParams();
+            Mike = new MicrophoneParams();
+            deviceOrientationService = new DeviceOrientationService();
+            deviceOrientation = DeviceOrientation.Portrait;
+            LoadPreferences();
+
+            State = States.Startup;
+            ScreenUpdate(0, 0);
+            DrawButtons();
+            MenuStackLayout.Remove(_bnCloseSettings);
+            MenuStackLayout.Remove(_viewSettings);
+            MenuStackLayout.Remove(_viewSummary);
+
+            _ = Start();
+        }
+
+        private async Task Start()
+        {
+            await OpenDefaultFile();
+            _ = GetInAppProductsAsync();
+            // Each tick shows 4000 samples of sound, about 91 ms at 44.1 kHz.
+            await RunPeriodicAsync(TimeSpan.FromMilliseconds(100), MainTimerCallback, CancellationToken.None);
+        }
+
+        /// <summary>
+        /// Shift shows the function keys beside the keypad; the keypad's own keys turn it off.
+        /// </summary>
+        private void DrawButtons()
+        {
+            _gridFunctions.IsVisible = _isShiftButtonOn;
+            _bnShift.Text = _isShiftButtonOn ? "SHIFT" : "Shift";
+        }
+
+        /// <summary>
+        /// Starts a new series from the loaded defaults at the first ENTER.
+        /// </summary>
+        private void InitDefaults()
+        {
+            Num = 0;
+            RestartFlag = 0;
+            PreSpeed = 0;
+            ParameterValue = 0;
+            ParameterEditing = 0;
+            ParameterDecimal = -1;
+        }
+
+        private void LoadMics()
+        {
+            PkMicrophone.ItemsSource = recordingService.GetConnectedMics();
+        }
+
         public void WriteToParams()
         {
             // Copies the stored state of set Num into the settings controls. Each value is checked
@@ -519,7 +652,7 @@ namespace harmonizer_mobile
             MyFeedrate = Preferences.Default.Get("UseFeedrate", 1);
             // The purchased count is stored scrambled under "RP" and is unscrambled on load.
             // SavePreferences must use the matching Scramble.
-            PreferencesParams.RegulationsPurchased = ReverseScramble(Preferences.Default.Get("RP", ""));
+            PreferencesParams.RegulationsPurchased = FI(Preferences.Default.Get("RP", ""));
         }
 
         private void SavePreferences()
@@ -527,7 +660,7 @@ namespace harmonizer_mobile
             Preferences.Default.Set("MetricUnits", PreferencesParams.MetricUnits);
             Preferences.Default.Set("FtpFolder", PreferencesParams.FtpFolder);
             Preferences.Default.Set("UseFeedrate", MyFeedrate);
-            Preferences.Default.Set("RP", Scramble(PreferencesParams.RegulationsPurchased));
+            Preferences.Default.Set("RP", TI(PreferencesParams.RegulationsPurchased));
         }
 
         public void ErrorMessage(String err)
