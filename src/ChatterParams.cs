@@ -102,7 +102,7 @@ namespace harmonizer_mobile
             FFTSize = 14;
             FFTStepOver = 2;
             DynamicThreshold = 0;
-            ThresholdValues = new double[] { 0.01 };
+            ThresholdValues = new double[] { 20000 };
             OldThreshold = -1;
             EstimationFactor = 5;
             ChatterMin = 100;
@@ -121,8 +121,8 @@ namespace harmonizer_mobile
             ChannelCombineTime = 0;
             ResonanceHarmonics = 10;
             ResonanceAlarmCrosses = 1;
-            ResonanceSOH = 0.05;
-            ResonanceValue = 0.02;
+            ResonanceSOH = 200000;
+            ResonanceValue = 100000;
             ResonanceRatio = 2;
             ResonanceLobeWidth = 10;
             ResonanceRPMIncrements = 5;

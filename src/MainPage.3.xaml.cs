@@ -519,8 +519,8 @@ public partial class MainPage : ContentPage
                 }
                 break;
             case States.Recording:
+                // RecordingStop starts the pre-analysis of what was recorded so far.
                 RecordingStop();
-                State = States.ChatterNotFound;
                 break;
             case States.Playing:
                 State = StateBeforePlaying;

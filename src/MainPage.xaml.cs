@@ -129,7 +129,6 @@ namespace harmonizer_mobile
         private void DrawButtons()
         {
             _gridFunctions.IsVisible = _isShiftButtonOn;
-            _bnShift.Text = _isShiftButtonOn ? "SHIFT" : "Shift";
         }
 
         /// <summary>
@@ -451,7 +450,6 @@ namespace harmonizer_mobile
             TextBox1.Text = "Decreased Threshold";
             TextBox2.Text = "Max. Threshold: " + maxValue.ToString("F0");
             TextBox3.Text = "Estimation Factor: " + CP[Num].EstimationFactor.ToString("F0");
-            ScreenUpdate(0, 0);
             DrawButtons();
             return;
         }
@@ -478,7 +476,6 @@ namespace harmonizer_mobile
             TextBox1.Text = "Increased Threshold";
             TextBox2.Text = "Max. Threshold: " + maxValue.ToString("F0");
             TextBox3.Text = "Estimation Factor: " + CP[Num].EstimationFactor.ToString("F0");
-            ScreenUpdate(0, 0);
             DrawButtons();
             return;
         }

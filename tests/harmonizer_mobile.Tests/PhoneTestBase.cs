@@ -42,9 +42,46 @@ public abstract class PhoneTestBase : IDisposable
         Enter("500");
         Enter("12.7");
         Enter("1");
-        Enter("1");
-        Enter(threshold);
+        if (threshold == null) Enter("3");
+        else
+        {
+            Enter("1");
+            Enter(threshold);
+        }
     }
+
+    /// <summary>A 16-bit mono 44.1 kHz WAV of sine tones (Hz, amplitude) with a little noise.</summary>
+    protected string Wav(params (double Hz, double Amplitude)[] tones)
+    {
+        var random = new Random(1);
+        string path = Path.Combine(DataFolder, "mic-" + Guid.NewGuid().ToString("N") + ".wav");
+        int n = 44100 * 8;
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write("RIFF"u8); w.Write(36 + n * 2); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
+        w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(n * 2);
+        for (int i = 0; i < n; i++)
+            w.Write((short)(tones.Sum(t => t.Amplitude * Math.Sin(2 * Math.PI * t.Hz * i / 44100)) + 50 * (random.NextDouble() - 0.5)));
+        return path;
+    }
+
+    /// <summary>Taps a function key, with Shift first when its layer is hidden.</summary>
+    protected void Fn(string key)
+    {
+        if (!Phone.Screen().Contains("[Options]")) Phone.Tap("Shift");
+        Phone.Tap(key);
+    }
+
+    /// <summary>In the settings: a short record time, and whatever else the test sets.</summary>
+    protected void Settings(Action more = null)
+    {
+        Fn("Options");
+        Phone.Type("TbRecTime", "2");
+        more?.Invoke();
+        Phone.Tap("Close");
+    }
+
+    protected bool WaitForScreen(int line, string text, double seconds = 30) =>
+        Phone.WaitFor(() => Phone.Text("TextBox" + line).Contains(text), seconds);
 
     public void Dispose()
     {

@@ -45,8 +45,7 @@ public class StartTests : PhoneTestBase
     [Fact]
     public void DiameterIsTypedInInchesWithMetricUnitsOff()
     {
-        Phone.Tap("Shift");
-        Phone.Tap("Options");
+        Fn("Options");
         Phone.Check("CkMetricUnits", false);
         Phone.Tap("Close");
         Phone.Tap("Enter");

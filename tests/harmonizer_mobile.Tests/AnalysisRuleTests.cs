@@ -1,0 +1,65 @@
+using Xunit;
+
+namespace harmonizer_mobile.Tests;
+
+/// <summary>The rules that chatter detection and regulation rest on, run in the started app.</summary>
+public class AnalysisRuleTests : PhoneTestBase
+{
+    [Fact]
+    public void RunHarmonizerLocalPicksTheStableBandBelowTheChatterLobe()
+    {
+        int speed = Phone.Run(() =>
+        {
+            App.MP[0].TunedSpeed = 10000;
+            App.CP[0].SpindleFilterWidth = 4;
+            return App.RunHarmonizerLocal(1, new[] { 400.0 }, new double[0], 4, 1, 15000, 1000, 1.2, 0.8);
+        });
+        Assert.Equal(6399, speed);
+    }
+
+    [Theory]
+    [InlineData(0, 1, 10)]
+    [InlineData(1, 1, 4)]
+    [InlineData(2, 1, 2)]
+    public void AlarmCountDependsOnTheSensitivity(int crosses, int hits, int expected)
+    {
+        Assert.Equal(expected, Phone.Run(() =>
+        {
+            App.CP[0].FFTSize = 16;
+            App.CP[0].AlarmCrosses = crosses;
+            App.AlarmChatter = new int[10];
+            for (int i = 0; i < hits; i++) App.AlarmChatter[9 - i] = 1;
+            return App.SumChatter();
+        }));
+    }
+
+    [Fact]
+    public void FilterDataKeepsTheChatterBandAndNotchesBackgroundAndSpindleLines()
+    {
+        Phone.Run(() =>
+        {
+            App.CP[0].FFTSize = 14;
+            App.CP[0].ChatterMin = 100;
+            App.CP[0].ChatterMax = 5000;
+            App.CP[0].SpindleFilterWidth = 4;
+            App.CP[0].BackgroundFiltersEnable = 1;
+            App.SP[0].SoundFreq = 44100;
+            App.MP[0].TunedSpeed = 6000;
+            App.BF.Type[0] = 0;
+            App.BF.Frequency[0] = 3050;
+            App.BF.Width[0] = 50;
+            App.FFT_Raw = Enumerable.Repeat(1.0, 16384).ToArray();
+            App.FilterData();
+        });
+        int Bin(double hz) => (int)(hz / 44100 * 16384);
+        var resonance = Phone.Run(() => App.FFT_Resonance);
+        var chatter = Phone.Run(() => App.FFT_Chatter);
+
+        Assert.Equal(0, resonance[Bin(90)]);
+        Assert.Equal(1, resonance[Bin(1050)]);
+        Assert.Equal(0, resonance[Bin(3050)]);
+        Assert.Equal(0, resonance[Bin(5010)]);
+        Assert.Equal(0, chatter[Bin(1000)]);
+        Assert.Equal(1, chatter[Bin(1050)]);
+    }
+}
