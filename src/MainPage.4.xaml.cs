@@ -363,6 +363,7 @@ namespace harmonizer_mobile
             catch
             {
                 await DisplayAlert("Error Opening File:", FilePath, "OK");
+                return;
             }
 
             FileName = FilePath;

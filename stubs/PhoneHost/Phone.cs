@@ -112,13 +112,12 @@ public sealed class Phone : IDisposable
 
     public string Text(string name) => ui.Invoke(() => Describe(Find(name)));
 
-    public void Tap(string nameOrText) => ui.Invoke(() =>
+    public void Tap(string nameOrText)
     {
-        var button = Find(nameOrText) as Button
-            ?? Visible(TopPage).OfType<Button>().FirstOrDefault(b => b.Text == nameOrText)
-            ?? throw new ArgumentException("no button " + nameOrText);
-        ((IButtonController)button).SendClicked();
-    });
+        Button Button() => Find(nameOrText) as Button ?? Visible(TopPage).OfType<Button>().FirstOrDefault(b => b.Text == nameOrText);
+        if (!WaitFor(() => Button() != null, 5)) throw new ArgumentException("no button " + nameOrText);
+        ui.Invoke(() => ((IButtonController)Button()).SendClicked());
+    }
 
     public void Type(string name, string text) => Edit(name, e => ((InputView)e).Text = text);
 
@@ -127,11 +126,15 @@ public sealed class Phone : IDisposable
     public void Check(string name, bool on) => Edit(name, e => ((CheckBox)e).IsChecked = on);
 
     /// <summary>Selects row INDEX of the list on the top page.</summary>
-    public void Select(int index) => ui.Invoke(() =>
+    public void Select(int index)
     {
-        var list = Visible(TopPage).OfType<ListView>().First();
-        list.SelectedItem = list.ItemsSource.Cast<object>().ElementAt(index);
-    });
+        if (!WaitFor(() => Visible(TopPage).OfType<ListView>().Any(), 5)) throw new ArgumentException("no list");
+        ui.Invoke(() =>
+        {
+            var list = Visible(TopPage).OfType<ListView>().First();
+            list.SelectedItem = list.ItemsSource.Cast<object>().ElementAt(index);
+        });
+    }
 
     static readonly BindablePropertyKey IsFocusedKey = (BindablePropertyKey)typeof(VisualElement)
         .GetField("IsFocusedPropertyKey", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).GetValue(null);

@@ -26,9 +26,13 @@ while ((command = Console.ReadLine()) != null)
     string[] words = command.Split(' ', 3);
     try
     {
-        if (phone.WaitingDialog != null && words[0] != "answer" && words[0] != "screen" && words[0] != "wait")
+        string[] commands = { "screen", "tap", "type", "pick", "check", "select", "answer", "wait", "quit" };
+        if (!commands.Contains(words[0]) || (phone.WaitingDialog != null && words[0] != "screen" && words[0] != "wait" && words[0] != "quit"))
         {
-            phone.Answer(command);
+            // Not a command: the answer to the dialog that is waiting or about to show.
+            phone.WaitFor(() => phone.WaitingDialog != null, 5);
+            phone.Answer(words[0] == "answer" ? command.Substring(7) : command);
+            phone.Wait(0.2);
             continue;
         }
         switch (words[0])
@@ -39,10 +43,8 @@ while ((command = Console.ReadLine()) != null)
             case "pick": phone.Pick(words[1], int.Parse(words[2])); break;
             case "check": phone.Check(words[1], words[2] == "on"); break;
             case "select": phone.Select(int.Parse(words[1])); break;
-            case "answer": phone.Answer(command.Substring(7)); break;
             case "wait": phone.Wait(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); break;
             case "quit": return;
-            default: Console.WriteLine("unknown command"); break;
         }
         phone.Wait(0.2);
     }
