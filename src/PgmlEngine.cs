@@ -248,16 +248,15 @@ namespace harmonizer_mobile
         #endregion
 
         /// <summary>
-        /// Index 0 maps to RpmMin and index RpmSteps-1 to RpmMax. With 5000..18000 rpm over 200
-        /// steps, each step is 13000/199 ≈ 65.33 rpm. RpmSteps must be at least 2, or the divisor
-        /// is zero.
+        /// Index i maps to RpmMin + i × (RpmMax - RpmMin) / RpmSteps, the same grid that the lobe
+        /// map and the proposed tests use. With 5000..18000 rpm over 200 steps, each step is 65
+        /// rpm.
         /// </summary>
-        public double RpmFromIndex(int i) { return Settings.RpmMin + (Settings.RpmMax - Settings.RpmMin) * ((double)i / (double)(Settings.RpmSteps - 1)); }
+        public double RpmFromIndex(int i) { return Settings.RpmMin + (Settings.RpmMax - Settings.RpmMin) * ((double)i / (double)Settings.RpmSteps); }
         /// <summary>
-        /// Same end-inclusive mapping for depth. With 0..0.01 over 100 steps, each step is 0.01/99
-        /// ≈ 0.000101.
+        /// Same mapping for depth. With 0..0.01 over 100 steps, each step is 0.0001.
         /// </summary>
-        public double DepthFromIndex(int i) { return Settings.ApMin + (Settings.ApMax - Settings.ApMin) * ((double)i / (double)(Settings.ApSteps - 1)); }
+        public double DepthFromIndex(int i) { return Settings.ApMin + (Settings.ApMax - Settings.ApMin) * ((double)i / (double)Settings.ApSteps); }
 
         /// <summary>
         /// Draws SampleCount prior samples, each with weight 1, computes a lobe for each, and then

@@ -60,3 +60,60 @@ public class PgmlTests
         Assert.Equal(new double[] { 1, 1, 0.75, 0.75 }, Enumerable.Range(0, 4).Select(j => run.ShadedLobes[0, j]));
     }
 }
+
+public class PgmlUpdateTests
+{
+    static PgmlRunClass Test(int stable, double rpm, double ap) => new PgmlRunClass { Stable = stable, RPM = rpm, Ap = ap };
+
+    static PgmlSampleClass Sample(double limitAtTest, double limitElsewhere)
+    {
+        var s = new PgmlSampleClass(new double[5]) { Weight = 1, StabMap = Enumerable.Repeat(limitElsewhere, 200).ToArray(), ChatterFrequencies = new double[200] };
+        s.StabMap[180] = limitAtTest;
+        return s;
+    }
+
+    [Fact]
+    public void ATestIsScoredInTheCellWhereItWasProposed()
+    {
+        var engine = new PgmlEngine();
+        var run = Test(0, 0, 0);
+        run.Samples.Add(Sample(50, 0));
+        engine.SelectTestAtProb(run, engine.Settings);
+
+        // Only speed cell 180 is stable, up to depth cell 49: the proposal is there. A sample
+        // whose limit there is depth cell 10 disagrees with a stable result.
+        var scored = Sample(10, 50);
+        engine.MapProbabilityFormula(scored, new List<PgmlRunClass> { Test(0, run.RPM, run.Ap) }, null, engine.Settings);
+        Assert.Equal(5000 + 13000 * 180 / 200.0, run.RPM);
+        Assert.True(scored.LogProbability < 0);
+    }
+
+    [Theory]
+    [InlineData(1)]
+    [InlineData(0)]
+    public void AChatterResultLowersAndAStableOneRaisesTheStableProbabilityAtTheTest(int chattered)
+    {
+        var engine = new PgmlEngine();
+        engine.Settings.SampleCount = 150;
+        engine.Settings.FrfLength = 400;
+        engine.Settings.ApMax = 0.01;
+        var modes = new ModalParams();
+        modes.XModes = new ModeShape[1];
+        modes.XModes[0].Frequency = 1300;
+        modes.XModes[0].Stiffness = 6.6e6;
+        modes.XModes[0].Damping = 0.05;
+        engine.Init(new MaterialParams { Ks = 6e8, ForceAngle = 22 }, modes, 0.005);
+        var runs = new[] { new PgmlRunClass(), new PgmlRunClass() };
+        engine.CuttingTestInit(0, runs, engine.Settings, null, null, null, null, null, null, null, null, null);
+        engine.CalcShadedLobes(runs[0]);
+        int i = (int)Math.Round((runs[0].RPM - 5000) / 65.0), j = (int)Math.Round(runs[0].Ap / 0.0001);
+        double before = runs[0].ShadedLobes[i, j];
+
+        runs[0].Stable = chattered;
+        Assert.Equal(0, engine.CuttingTestUpdate(0, runs, engine.Settings, null, null, null, null, null, null, null, null, null, new Progress<int>()));
+        engine.CalcShadedLobes(runs[1]);
+
+        if (chattered == 1) Assert.True(runs[1].ShadedLobes[i, j] < before);
+        else Assert.True(runs[1].ShadedLobes[i, j] > before);
+    }
+}
