@@ -37,15 +37,19 @@ namespace harmonizer_mobile
                 try
                 {
                     await action();
+                }
+                catch (Exception ex)
+                {
+                }
+                // A tick that throws still waits for the next one, so the loop never spins.
+                try
+                {
                     await timer.WaitForNextTickAsync(cancellationToken);
                 }
                 // When the timer throws an OperationCanceledException, it means the timer was stopped
                 catch (OperationCanceledException ex)
                 {
                     break;
-                }
-                catch (Exception ex)
-                {
                 }
             }
         }

@@ -63,3 +63,15 @@ public class AnalysisRuleTests : PhoneTestBase
         Assert.Equal(1, chatter[Bin(1050)]);
     }
 }
+
+public class TimerTests : PhoneTestBase
+{
+    [Fact]
+    public void AThrowingTickDoesNotStopTheAppFromAnsweringKeys()
+    {
+        // Pre-analysis without any sound makes each tick throw.
+        Phone.Run(() => { App.SP[0].SoundDataA = null; App.State = MainPage.States.PreAnalyzing; });
+        Phone.Wait(0.5);
+        Assert.True(Task.Run(() => Phone.Run(() => App.State = MainPage.States.Startup)).Wait(5000));
+    }
+}
