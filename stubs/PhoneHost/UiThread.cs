@@ -16,16 +16,13 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
         thread.Start();
     }
 
-    /// <summary>The exception that escaped a posted action last, if any.</summary>
-    public Exception LastError { get; private set; }
-
     void Loop()
     {
         SetSynchronizationContext(this);
         foreach (var (callback, state) in queue.GetConsumingEnumerable())
         {
             try { callback(state); }
-            catch (Exception e) { LastError = e; Console.Error.WriteLine("UI thread: " + e); }
+            catch (Exception e) { Console.Error.WriteLine("UI thread: " + e); }
         }
     }
 

@@ -1,4 +1,3 @@
-using Plugin.InAppBilling;
 using Xunit;
 
 namespace harmonizer_mobile.Tests;
@@ -22,24 +21,11 @@ public class FileTests : PhoneTestBase
         Assert.True(Phone.WaitFor(() => Phone.TopPage is MainPage && App.FileName.EndsWith(name), 10));
     }
 
-    void PickToLoad(string name)
-    {
-        Fn("Load");
-        Assert.True(Phone.WaitFor(() => Phone.TopPage is FilePickerPage, 5));
-        string row = Phone.Screen().Split('\n').First(l => l.EndsWith(": " + name));
-        Phone.Select(int.Parse(row.Split(':')[0]));
-    }
-
     [Fact]
     public void SavedRunsLoadBackWithTheirSound()
     {
         Settings();
-        CrossInAppBilling.TestPays = true;
-        Fn("Options");
-        Phone.Tap("BnBuy10");
-        Assert.True(Phone.WaitFor(() => Phone.Text("TbRegPurchased") == "10"));
-        CrossInAppBilling.TestPays = false;
-        Phone.Tap("Close");
+        BuyTen();
         EnterCut();
         Phone.MicrophoneFile = Wav((10000 / 60.0, 800), (1400, 3000));
         Phone.Tap("Enter");

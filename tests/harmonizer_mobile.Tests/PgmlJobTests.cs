@@ -1,4 +1,3 @@
-using Plugin.InAppBilling;
 using Xunit;
 
 namespace harmonizer_mobile.Tests;
@@ -16,7 +15,6 @@ public class PgmlJobTests : PhoneTestBase
     {
         string folder = Path.Combine(DataFolder, "Download", "Harmonizer");
         File.WriteAllText(Path.Combine(folder, "spindle.txf"), Txf);
-        CrossInAppBilling.TestPays = true;
         Settings(() =>
         {
             Phone.Pick("PkRegStrategy", 3);
@@ -26,10 +24,8 @@ public class PgmlJobTests : PhoneTestBase
             Phone.Type("TbTxfFile", "");
             Phone.Select(0);
             Assert.True(Phone.WaitFor(() => Phone.Text("TbTxfFile") == "spindle.txf", 5));
-            Phone.Tap("BnBuy10");
-            Assert.True(Phone.WaitFor(() => Phone.Text("TbRegPurchased") == "10", 5));
         });
-        CrossInAppBilling.TestPays = false;
+        BuyTen();
         Phone.MicrophoneFile = Wav();
         Phone.Tap("Enter");
         Enter("4");
@@ -101,8 +97,7 @@ public class PgmlJobTests : PhoneTestBase
         Fn("Save");
         Assert.True(Phone.WaitFor(() => App.FileSaved == 1, 10));
         Fn("Reset");
-        Fn("Load");
-        Phone.Select(Phone.Screen().Split('\n').First(l => l.EndsWith(": pgml.hr4")).Trim()[0] - '0');
+        PickToLoad("pgml.hr4");
         Assert.True(Phone.WaitFor(() => App.FileName.EndsWith("pgml.hr4"), 10));
         Phone.Run(() =>
         {

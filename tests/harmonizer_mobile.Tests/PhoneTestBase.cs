@@ -71,6 +71,29 @@ public abstract class PhoneTestBase : IDisposable
         Phone.Tap(key);
     }
 
+    /// <summary>Buys 10 regulations in the settings, with the store set to pay by this call.</summary>
+    protected void BuyTen()
+    {
+        Plugin.InAppBilling.CrossInAppBilling.TestPays = true;
+        try
+        {
+            Fn("Options");
+            Phone.Tap("BnBuy10");
+            Assert.True(Phone.WaitFor(() => Phone.Text("TbRegPurchased") == "10"));
+            Phone.Tap("Close");
+        }
+        finally { Plugin.InAppBilling.CrossInAppBilling.TestPays = false; }
+    }
+
+    /// <summary>Load, then the named file on the picker page.</summary>
+    protected void PickToLoad(string name)
+    {
+        Fn("Load");
+        Assert.True(Phone.WaitFor(() => Phone.TopPage is FilePickerPage, 5));
+        string row = Phone.Screen().Split('\n').First(l => l.EndsWith(": " + name));
+        Phone.Select(int.Parse(row.Split(':')[0]));
+    }
+
     /// <summary>In the settings: a short record time, and whatever else the test sets.</summary>
     protected void Settings(Action more = null)
     {

@@ -1,4 +1,3 @@
-using Plugin.InAppBilling;
 using Xunit;
 
 namespace harmonizer_mobile.Tests;
@@ -6,19 +5,6 @@ namespace harmonizer_mobile.Tests;
 public class RegulateTests : PhoneTestBase
 {
     static readonly (double, double) Spindle = (10000 / 60.0, 800), ToothPassing = (10000 * 4 / 60.0, 3000), Chatter = (1400, 3000);
-
-    void BuyTen()
-    {
-        CrossInAppBilling.TestPays = true;
-        try
-        {
-            Fn("Options");
-            Phone.Tap("BnBuy10");
-            Assert.True(Phone.WaitFor(() => Phone.Text("TbRegPurchased") == "10"));
-            Phone.Tap("Close");
-        }
-        finally { CrossInAppBilling.TestPays = false; }
-    }
 
     void RecordToPayment(string wav)
     {
