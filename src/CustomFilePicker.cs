@@ -16,7 +16,7 @@ public class CustomFilePicker
 
     /// <summary>
     /// Shows the picker modally and returns a task that completes with the full path of the file
-    /// the user taps.
+    /// the user taps, or with null when the user closes it.
     /// </summary>
     public static Task<string> PickAsync(FilePickerOptions options)
     {
@@ -70,6 +70,7 @@ public class FilePickerPage : ContentPage
 
     private void OnCloseButtonClicked(object sender, EventArgs e)
     {
+        FileSelected?.Invoke(null);
         Navigation.PopModalAsync();
     }
 

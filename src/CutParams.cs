@@ -442,7 +442,7 @@ namespace harmonizer_mobile
                             break;
 
                         case "CutType2":
-                            CutType2 = n.InnerXml;
+                            CutType2 = n.InnerText;
                             break;
 
                         case "CutDirection_deg":

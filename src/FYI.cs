@@ -688,7 +688,7 @@ namespace harmonizer_mobile {
                             // Fields not present in the XML keep their current values. To
                             // round-trip a file written by FileWrite, read it into a freshly
                             // constructed object.
-                            ParseData.FromString(this, Mapping[Count, 0], ChildNode.InnerXml, Mapping[Count, 3]);
+                            ParseData.FromString(this, Mapping[Count, 0], ChildNode.InnerText, Mapping[Count, 3]);
                         }
                     }
 

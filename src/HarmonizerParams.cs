@@ -302,18 +302,16 @@ public class HarmonizerParams
                     switch (params_node.Name)
                     {
                         case ("Description"):
-                            // InnerXml returns text still escaped, so a value saved with an
-                            // ampersand comes back as &amp;.
-                            this.Description = params_node.InnerXml;
+                            this.Description = params_node.InnerText;
                             break;
                         case ("Customer"):
-                            this.Customer = params_node.InnerXml;
+                            this.Customer = params_node.InnerText;
                             break;
                         case ("CustomerNo"):
-                            this.CustomerNo = params_node.InnerXml;
+                            this.CustomerNo = params_node.InnerText;
                             break;
                         case ("EMail"):
-                            this.EMail = params_node.InnerXml;
+                            this.EMail = params_node.InnerText;
                             break;
                         case ("RecordLooping"):
                             // Convert.ToInt32 throws on text that is not an integer, which sets
@@ -327,7 +325,7 @@ public class HarmonizerParams
                             this.RecordTime = ParseXML.GetDouble(params_node.InnerXml);
                             break;
                         case ("QuickFileName"):
-                            this.QuickFileName = params_node.InnerXml;
+                            this.QuickFileName = params_node.InnerText;
                             break;
                         case ("QuickSaveOn"):
                             this.QuickSaveOn = Convert.ToInt32(params_node.InnerXml);
@@ -390,61 +388,61 @@ public class HarmonizerParams
                             this.DisplayHarmonics = Convert.ToInt32(params_node.InnerXml);
                             break;
                         case ("MachMake"):
-                            this.MachMake = params_node.InnerXml;
+                            this.MachMake = params_node.InnerText;
                             break;
                         case ("MachCustNo"):
-                            this.MachCustNo = params_node.InnerXml;
+                            this.MachCustNo = params_node.InnerText;
                             break;
                         case ("MachSerial"):
-                            this.MachSerial = params_node.InnerXml;
+                            this.MachSerial = params_node.InnerText;
                             break;
                         case ("HolderMake"):
-                            this.HolderMake = params_node.InnerXml;
+                            this.HolderMake = params_node.InnerText;
                             break;
                         case ("ToolMake"):
-                            this.ToolMake = params_node.InnerXml;
+                            this.ToolMake = params_node.InnerText;
                             break;
                         case ("ToolCustNo"):
-                            this.ToolCustNo = params_node.InnerXml;
+                            this.ToolCustNo = params_node.InnerText;
                             break;
                         case ("ToolPocket"):
-                            this.ToolPocket = params_node.InnerXml;
+                            this.ToolPocket = params_node.InnerText;
                             break;
                         case ("MaterialMake"):
-                            this.MaterialMake = params_node.InnerXml;
+                            this.MaterialMake = params_node.InnerText;
                             break;
                         case ("TxfOverlay"):
-                            this.TxfOverlay = params_node.InnerXml;
+                            this.TxfOverlay = params_node.InnerText;
                             break;
                         case ("CompareFile0"):
-                            this.CompareFile[0] = params_node.InnerXml;
+                            this.CompareFile[0] = params_node.InnerText;
                             break;
                         case ("CompareFile1"):
-                            this.CompareFile[1] = params_node.InnerXml;
+                            this.CompareFile[1] = params_node.InnerText;
                             break;
                         case ("CompareFile2"):
-                            this.CompareFile[2] = params_node.InnerXml;
+                            this.CompareFile[2] = params_node.InnerText;
                             break;
                         case ("CompareFile3"):
-                            this.CompareFile[3] = params_node.InnerXml;
+                            this.CompareFile[3] = params_node.InnerText;
                             break;
                         case ("CompareFile4"):
-                            this.CompareFile[4] = params_node.InnerXml;
+                            this.CompareFile[4] = params_node.InnerText;
                             break;
                         case ("CompareFile5"):
-                            this.CompareFile[5] = params_node.InnerXml;
+                            this.CompareFile[5] = params_node.InnerText;
                             break;
                         case ("CompareFile6"):
-                            this.CompareFile[6] = params_node.InnerXml;
+                            this.CompareFile[6] = params_node.InnerText;
                             break;
                         case ("CompareFile7"):
-                            this.CompareFile[7] = params_node.InnerXml;
+                            this.CompareFile[7] = params_node.InnerText;
                             break;
                         case ("CompareFile8"):
-                            this.CompareFile[8] = params_node.InnerXml;
+                            this.CompareFile[8] = params_node.InnerText;
                             break;
                         case ("CompareFile9"):
-                            this.CompareFile[9] = params_node.InnerXml;
+                            this.CompareFile[9] = params_node.InnerText;
                             break;
                         case ("CompareType0"):
                             this.CompareType[0] = Convert.ToInt32(params_node.InnerXml);

@@ -153,6 +153,7 @@ namespace harmonizer_mobile
 			CustName = "";
 			Comments = "";
 			Manufacturer = "";
+			Model = "";
 			UUID = "";
 			Vintage = "";
 			MachineOption = "";
@@ -376,6 +377,8 @@ namespace harmonizer_mobile
 		/// </summary>
 		public override bool Equals(object obj)
 		{
+			if (obj is not MachineParams)
+				return false;
 			if (Compare(obj) == 3)  // Compares equal if everything matches (3)
 			{
 				return true;
@@ -704,7 +707,7 @@ namespace harmonizer_mobile
 					}
 					else if (MachNode.Name == "SpindleOption")
 					{
-						MachineOption = (string)MachNode.InnerXml;
+						MachineOption = (string)MachNode.InnerText;
 					}
 					else if (MachNode.Name == "Power")
 					{
@@ -741,7 +744,7 @@ namespace harmonizer_mobile
 					{
 						if (Mapping[i, 2] == MachNode.Name)
 						{
-							ParseData.FromString(this, Mapping[i, 0], MachNode.InnerXml, Mapping[i, 3]);
+							ParseData.FromString(this, Mapping[i, 0], MachNode.InnerText, Mapping[i, 3]);
 						}
 					}
 

@@ -156,7 +156,7 @@ public partial class MainPage : ContentPage
 		PlGraph.Points = p;
 
 		// Threshold anzeigen
-		if (CP[Num].ThresholdValues != null && CP[Num].ThresholdValues.Length > 0 && State != MainPage.States.PreAnalyzing)
+		if (CP[Num].ThresholdValues != null && CP[Num].ThresholdValues.Length > 0 && State != MainPage.States.PreAnalyzing && M > 0)
 		{
 			xsc = GridGraph.Width / (CP[Num].ChatterMax - CP[Num].ChatterMin);
 			p = new PointCollection();
@@ -311,7 +311,7 @@ public partial class MainPage : ContentPage
 		PlGraph.Points = p;
 
 		// Threshold anzeigen
-		if (CP[Num].ThresholdValues != null && CP[Num].ThresholdValues.Length > 0)
+		if (CP[Num].ThresholdValues != null && CP[Num].ThresholdValues.Length > 0 && M > 0)
 		{
 			// This axis is scaled from 0 to ChatterMax, matching the spectrum starting at bin 0.
 			xsc = GridGraph.Width / CP[Num].ChatterMax;
@@ -339,7 +339,7 @@ public partial class MainPage : ContentPage
 					double y2 = ysc - (ysc * CP[Num].ThresholdValues[j + 1] / M);
 
 					if (x2 < 0) x2 = 0;
-					if (y2 >= GridGraph.Width) y2 = GridGraph.Width - 1;
+					if (y2 >= GridGraph.Height) y2 = GridGraph.Height - 1;
 
 					p.Add(new Microsoft.Maui.Graphics.Point(x2, y1));
 					p.Add(new Microsoft.Maui.Graphics.Point(x2, y2));

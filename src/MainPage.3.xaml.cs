@@ -389,10 +389,10 @@ public partial class MainPage : ContentPage
                         {
                             // Changing the estimation factor rescales every existing threshold by
                             // new/old. For example, going from 2 to 4 doubles each one. An old
-                            // factor of 0 makes the ratio infinite.
+                            // factor of 0 leaves them as they are.
                             double OldValue = CP[Num].EstimationFactor;
                             CP[Num].EstimationFactor = ParameterValue;
-                            for (int i = 0; i < CP[Num].ThresholdValues.Length; i++)
+                            for (int i = 0; i < CP[Num].ThresholdValues.Length && OldValue != 0; i++)
                             {
                                 CP[Num].ThresholdValues[i] = CP[Num].ThresholdValues[i] * (CP[Num].EstimationFactor / OldValue);
                             }
@@ -860,8 +860,7 @@ public partial class MainPage : ContentPage
                 ParameterValue = MaxThreshold2;
                 break;
             case 33:
-                // Truncation means a fractional factor is shown rounded down.
-                ParameterValue = (int)(CP[Num].EstimationFactor);
+                ParameterValue = CP[Num].EstimationFactor;
                 break;
             case 34:
                 if (PreferencesParams.MetricUnits == 1)

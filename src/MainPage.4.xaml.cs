@@ -213,8 +213,8 @@ namespace harmonizer_mobile
             int i;
 
             // The writer creates or truncates the target file. An exception from any FileWrite
-            // leaves a partial file, and the callers only report that error.
-            XmlTextWriter MyWriter = new XmlTextWriter(fname, System.Text.Encoding.UTF8);
+            // leaves a partial file, closed, and the callers only report that error.
+            using XmlTextWriter MyWriter = new XmlTextWriter(fname, System.Text.Encoding.UTF8);
             MyWriter.Formatting = Formatting.Indented; // indents child elements
             MyWriter.Namespaces = false;
 

@@ -144,11 +144,9 @@ public partial class MainPage : ContentPage
             var PreviousFactor = CP[Num].EstimationFactor;
             ReadAndShow(ref CP[Num].EstimationFactor, TbThreshEst, "F0");
             // Update all of the threshold estimates
-            for (int i = 0; i < CP[Num].ThresholdValues.Length; i++)
+            for (int i = 0; i < CP[Num].ThresholdValues.Length && PreviousFactor != 0; i++)
             {
-                // If the previous factor was 0, this ratio divides by zero and the thresholds
-                // become infinity or NaN. If parsing fails, the ratio is 1 and the thresholds are
-                // unchanged.
+                // If the previous factor was 0 or parsing fails, the thresholds are unchanged.
                 CP[Num].ThresholdValues[i] = CP[Num].ThresholdValues[i] * (CP[Num].EstimationFactor / PreviousFactor);
             };
         } // TbThreshEst
@@ -183,9 +181,7 @@ public partial class MainPage : ContentPage
 
         else if (sender == this.PkStepOver)
         {
-            // The lower bound is checked on PkStepOver, but the upper bound is checked on
-            // PkFeedRate's index.
-            if (PkStepOver.SelectedIndex >= 0 && PkFeedRate.SelectedIndex <= 4)
+            if (PkStepOver.SelectedIndex >= 0 && PkStepOver.SelectedIndex <= 4)
             {
                 CP[Num].FFTStepOver = PkStepOver.SelectedIndex;
             };
@@ -925,7 +921,7 @@ public partial class MainPage : ContentPage
                 {
                     if (ct == 1)
                     {
-                        myS1 = ShowSpindleSpeed(MP[Num - 1].TunedSpeed) + " CHATTERED AT " + CP[Num].ChatterFreq[0].ToString("F0") + " HZ!";
+                        myS1 = ShowSpindleSpeed(MP[Num - 1].TunedSpeed) + " CHATTERED AT " + CP[Num - 1].ChatterFreq[0].ToString("F0") + " HZ!";
                     }
                     else
                     {
@@ -965,7 +961,7 @@ public partial class MainPage : ContentPage
                 {
                     if (ct == 1)
                     {
-                        myS1 = ShowSpindleSpeed(MP[Num - 1].TunedSpeed) + " CHATTERED AT " + CP[Num].ChatterFreq[0].ToString("F0") + " HZ!";
+                        myS1 = ShowSpindleSpeed(MP[Num - 1].TunedSpeed) + " CHATTERED AT " + CP[Num - 1].ChatterFreq[0].ToString("F0") + " HZ!";
                     }
                     else
                     {

@@ -368,16 +368,15 @@ public partial class MainPage : global::Microsoft.Maui.Controls.ContentPage
         }
 
         //Remove Spindle Frequencies and Harmonics
-        if (CP[Num].SpindleFilterWidth > 0)
+        if (CP[Num].SpindleFilterWidth > 0 && MP[Num].TunedSpeed > 0)
         {
             ScanFreq = 0;
             int HarmonicCounter = 0;
             // The width is a percent of spindle frequency. For example, 4% at 6000 RPM gives 4 Hz,
             // about ±2 Hz around each harmonic.
             double Width2 = CP[Num].SpindleFilterWidth * MP[Num].TunedSpeed * 0.01 / 60;//convert from percent to Hz
-            // Harmonic 0, DC, is zeroed too. The loop ends once a harmonic reaches Nyquist. A
-            // TunedSpeed of 0 or less would keep ScanFreq at or below 0, so the loop would never
-            // end.
+            // Harmonic 0, DC, is zeroed too. The loop ends once a harmonic reaches Nyquist, so it
+            // runs only for a positive TunedSpeed.
             while (ScanFreq < SP[Num].SoundFreq * 0.5)
             { //scans all integer multiples of the spindle frequency.
                 ScanFreq = (HarmonicCounter) * MP[Num].TunedSpeed / 60.0;
@@ -495,7 +494,7 @@ public partial class MainPage : global::Microsoft.Maui.Controls.ContentPage
         double Hertz = ((double)MP[Num].TunedSpeed / (double)(SP[Num].SoundFreq)) * (FFT_Size / 60.0);
         int TeethEngaged = Tool[Num].Flutes;
         // 600 Hz expressed in bins.
-        double WidthInSamples = (600.0 / (double)(SP[Num].SoundFreq)) * (FFT_Size / 60.0);
+        double WidthInSamples = (600.0 / (double)(SP[Num].SoundFreq)) * FFT_Size;
 
         ToothPassingMagnitude = 0; ToothPassingFrequency = 0;
         j = (int)(((Hertz * (double)(TeethEngaged)) - (WidthInSamples * 0.5)));
@@ -572,10 +571,10 @@ public partial class MainPage : global::Microsoft.Maui.Controls.ContentPage
         int i, j, k, l;
         double Freq, Est, Max;
         int FFT_Size, HalfFFTSize;
-        double[] Temp = FFT_Chatter;
         var TempSize = T.Length;
 
         FFT_Size = VerifyFilteredFFTs();
+        double[] Temp = FFT_Chatter;
         HalfFFTSize = FFT_Size / 2;
 
         for (j = 0; j < TempSize; j++)
@@ -1037,7 +1036,7 @@ public partial class MainPage : global::Microsoft.Maui.Controls.ContentPage
                 }
                 else
                 {
-                    T4[Counter2] = T / T3[0];
+                    T4[Counter2] = T3[0] > 0 ? T / T3[0] : 0;
                 }
             }
         }

@@ -368,7 +368,7 @@ public partial class MainPage : ContentPage
 			{
 				for (int c = 0; c < 5; c++)
 				{
-					if (CP[i].ChatterFreq[c] > 0 && CP[i].ChatterFreq[c] < MinFreq)
+					if (CP[i].ChatterFreq[c] > 0 && (MinFreq <= 0 || CP[i].ChatterFreq[c] < MinFreq))
 					{
 						MinFreq = CP[i].ChatterFreq[c];
 					}
@@ -426,7 +426,7 @@ public partial class MainPage : ContentPage
 			Machine[Num + 1].Copy(Machine[Num]);
 			Material[Num + 1].Copy(Material[Num]);
 
-			double DepthOfCutToKeep = PgmlRuns[Num + 1].Ap;
+			double DepthOfCutToKeep = CP[Num].RegulationStrategy == 3 ? PgmlRuns[Num + 1].Ap : MP[Num].DepthOfCut;
 			PgmlRuns[Num + 1].Copy(PgmlRuns[Num]);
 
 			SP[Num + 1].RecordingComplete = 0;

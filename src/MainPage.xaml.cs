@@ -804,11 +804,12 @@ namespace harmonizer_mobile
             {
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(serverUriFolder);
                 request.Method = WebRequestMethods.Ftp.MakeDirectory;
+                request.EnableSsl = true;
                 request.Credentials = new NetworkCredential("YOUR_FTP_USER", "YOUR_FTP_PASSWORD");
                 request.UsePassive = true;
                 request.UseBinary = false; // for text or false for binary file
                 request.KeepAlive = false;
-                FtpWebResponse response1 = (FtpWebResponse)request.GetResponse();
+                using FtpWebResponse response1 = (FtpWebResponse)request.GetResponse();
                 Stream ftpStream = response1.GetResponseStream();
                 ftpStream.Close();
                 response1.Close();
@@ -835,24 +836,25 @@ namespace harmonizer_mobile
             {
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(serverUriFile);
                 request.Method = WebRequestMethods.Ftp.UploadFile;// Upload a file.
+                request.EnableSsl = true;
                 request.UseBinary = true;
                 request.UsePassive = true;
                 request.KeepAlive = false;
                 request.Timeout = -1;
                 request.AuthenticationLevel = System.Net.Security.AuthenticationLevel.None;
                 request.Credentials = new NetworkCredential("YOUR_FTP_USER", "YOUR_FTP_PASSWORD");
-                StreamReader sourceStream = new StreamReader(fileFullPath);
+                using StreamReader sourceStream = new StreamReader(fileFullPath);
                 // The file is read as text and re-encoded as UTF-8 before upload, so the bytes
                 // sent may differ from the bytes on disk.
                 byte[] fileContents = Encoding.UTF8.GetBytes(sourceStream.ReadToEnd());
                 sourceStream.Close();
                 request.ContentLength = fileContents.Length;
-                Stream requestStream = request.GetRequestStream();
+                using Stream requestStream = request.GetRequestStream();
                 requestStream.Write(fileContents, 0, fileContents.Length);
                 requestStream.Close();
                 requestStream.Dispose();
                 
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                using FtpWebResponse response = (FtpWebResponse)request.GetResponse();
                 response.Close();
                 response.Dispose();
             }

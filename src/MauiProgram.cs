@@ -199,7 +199,7 @@ namespace harmonizer_mobile
             w.WriteElementString("CompanyState", CompanyState);
             w.WriteElementString("CompanyCountry", CompanyCountry);
             w.WriteElementString("EMail", EMail);
-            w.WriteElementString("Password", Password);
+            SecureStorage.Default.SetAsync("Password", Password).Wait();
             w.WriteElementString("DataDirectory", DataDirectory);
             w.WriteElementString("SetupFilename", SetupFilename);
             w.WriteElementString("MaterialFilename", MaterialFilename);
@@ -213,7 +213,7 @@ namespace harmonizer_mobile
             w.WriteElementString("ProxyPort", ProxyPort.ToString("D"));
             w.WriteElementString("ProxyServer", ProxyServer);
             w.WriteElementString("ProxyUser", ProxyUser);
-            w.WriteElementString("ProxyPassword", ProxyPassword);
+            SecureStorage.Default.SetAsync("ProxyPassword", ProxyPassword).Wait();
             w.WriteElementString("ProxyDomain", ProxyDomain);
             w.WriteElementString("FtpSite", FtpSite);
             w.WriteElementString("FtpFolder", FtpFolder);
@@ -363,82 +363,82 @@ namespace harmonizer_mobile
                             DaqType = System.Convert.ToInt32(np.InnerXml);
                             break;
                         case "DaqNumber":
-                            DaqName = np.InnerXml;
+                            DaqName = np.InnerText;
                             break;
                         case "DaqChannels":
                             DaqChannels = System.Convert.ToInt32(np.InnerXml);
                             break;
                         case "FirstName":
-                            FirstName = np.InnerXml;
+                            FirstName = np.InnerText;
                             break;
                         case "LastName":
-                            LastName = np.InnerXml;
+                            LastName = np.InnerText;
                             break;
                         case "Company":
-                            Company = np.InnerXml;
+                            Company = np.InnerText;
                             break;
                         case "CompanyWeb":
-                            CompanyWeb = np.InnerXml;
+                            CompanyWeb = np.InnerText;
                             break;
                         case "CompanyAddress1":
-                            CompanyAddress1 = np.InnerXml;
+                            CompanyAddress1 = np.InnerText;
                             break;
                         case "CompanyAddress2":
-                            CompanyAddress2 = np.InnerXml;
+                            CompanyAddress2 = np.InnerText;
                             break;
                         case "CompanyZip":
-                            CompanyZip = np.InnerXml;
+                            CompanyZip = np.InnerText;
                             break;
                         case "CompanyCity":
-                            CompanyCity = np.InnerXml;
+                            CompanyCity = np.InnerText;
                             break;
                         case "CompanyState":
-                            CompanyState = np.InnerXml;
+                            CompanyState = np.InnerText;
                             break;
                         case "CompanyCountry":
-                            CompanyCountry = np.InnerXml;
+                            CompanyCountry = np.InnerText;
                             break;
                         case "EMail":
-                            EMail = np.InnerXml;
+                            EMail = np.InnerText;
                             break;
                         case "Password":
-                            Password = np.InnerXml;
+                            Password = np.InnerText;
                             break;
                         case "DataDirectory":
-                            DataDirectory = np.InnerXml;
+                            DataDirectory = np.InnerText;
                             break;
                         case "SetupFilename":
-                            SetupFilename = np.InnerXml;
+                            SetupFilename = np.InnerText;
                             break;
                         case "MaterialFilename":
-                            MaterialFilename = np.InnerXml;
+                            MaterialFilename = np.InnerText;
                             break;
                         case "MachineFilename":
-                            MachineFilename = np.InnerXml;
+                            MachineFilename = np.InnerText;
                             break;
                         case "HolderFilename":
-                            HolderFilename = np.InnerXml;
+                            HolderFilename = np.InnerText;
                             break;
                         case "ToolFilename":
-                            ToolFilename = np.InnerXml;
+                            ToolFilename = np.InnerText;
                             break;
                         case "SensorFilename":
-                            SensorFilename = np.InnerXml;
+                            SensorFilename = np.InnerText;
                             break;
                         case "RecentFile1":
-                            RecentFile[0] = np.InnerXml;
+                            RecentFile[0] = np.InnerText;
                             break;
                         case "RecentFile2":
-                            RecentFile[1] = np.InnerXml;
+                            RecentFile[1] = np.InnerText;
                             break;
                         case "RecentFile3":
-                            RecentFile[2] = np.InnerXml;
+                            RecentFile[2] = np.InnerText;
                             break;
                         case "RecentFile4":
-                            RecentFile[3] = np.InnerXml;
+                            RecentFile[3] = np.InnerText;
                             break;
                         case "RecentFile5":
-                            RecentFile[4] = np.InnerXml;
+                            RecentFile[4] = np.InnerText;
                             break;
                         case "ProxyEnable":
                             ProxyEnable = System.Convert.ToInt32(np.InnerXml);
@@ -447,28 +447,28 @@ namespace harmonizer_mobile
                             ProxyPort = System.Convert.ToInt32(np.InnerXml);
                             break;
                         case "ProxyServer":
-                            ProxyServer = np.InnerXml;
+                            ProxyServer = np.InnerText;
                             break;
                         case "ProxyUser":
-                            ProxyUser = np.InnerXml;
+                            ProxyUser = np.InnerText;
                             break;
                         case "ProxyPassword":
-                            ProxyPassword = np.InnerXml;
+                            ProxyPassword = np.InnerText;
                             break;
                         case "ProxyDomain":
-                            ProxyDomain = np.InnerXml;
+                            ProxyDomain = np.InnerText;
                             break;
                         case "FtpSite":
-                            FtpSite = np.InnerXml;
+                            FtpSite = np.InnerText;
                             break;
                         case "FtpFolder":
-                            FtpFolder = np.InnerXml;
+                            FtpFolder = np.InnerText;
                             break;
                         case "TmacLogFile":
-                            TmacLogFile = np.InnerXml;
+                            TmacLogFile = np.InnerText;
                             break;
                         case "TmacRegulationFile":
-                            TmacRegulationFile = np.InnerXml;
+                            TmacRegulationFile = np.InnerText;
                             break;
                         case "TmacUpdatePeriod":
                             TmacUpdatePeriod = System.Convert.ToInt32(np.InnerXml);
@@ -512,6 +512,8 @@ namespace harmonizer_mobile
                     }
                     np = np.NextSibling;
                 }
+                Password = SecureStorage.Default.GetAsync("Password").Result ?? Password;
+                ProxyPassword = SecureStorage.Default.GetAsync("ProxyPassword").Result ?? ProxyPassword;
             }
             catch
             {

@@ -38,13 +38,10 @@ namespace harmonizer_mobile
             ChipLoad = 0.0001;
         }
 
-        /// <summary>
-        /// TunedSpeed is taken from mp.SpindleSpeed, not mp.TunedSpeed.
-        /// </summary>
         public void Copy(MillingParams mp)
         {
             SpindleSpeed = mp.SpindleSpeed;
-            TunedSpeed = mp.SpindleSpeed;
+            TunedSpeed = mp.TunedSpeed;
             MaxSpeed = mp.MaxSpeed;
             MinSpeed = mp.MinSpeed;
             CutType = mp.CutType;
@@ -78,9 +75,7 @@ namespace harmonizer_mobile
             w.WriteElementString("CutDirection_deg", CutDirection.ToString("F3"));
             w.WriteElementString("DepthOfCut_m", DepthOfCut.ToString("F6"));
             w.WriteElementString("WidthOfCut_m", WidthOfCut.ToString("F6"));
-            // F3 keeps only millimetre resolution, so 0.0005 m is saved as 0.001 (rounded away
-            // from zero) and 0.0004 m as 0.000.
-            w.WriteElementString("MaxDepthOfCut_m", MaxDepthOfCut.ToString("F3"));
+            w.WriteElementString("MaxDepthOfCut_m", MaxDepthOfCut.ToString("F6"));
             // The chip load is around 1e-4 m, so eight decimals keep four significant digits.
             w.WriteElementString("ChipLoad_m", ChipLoad.ToString("F8"));
             w.WriteEndElement();

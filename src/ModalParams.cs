@@ -504,7 +504,7 @@ namespace harmonizer_mobile
 
             // With a single mode, only the imaginary part is compared, and it is weighted by
             // distance from that mode's frequency. FreqCur is ignored in this case.
-            if (M.Length == 1)
+            if (M != null && M.Length == 1)
             {
                 for (c = Lo; c < Hi; c += Step)
                     Err = Err + 1.0 / Math.Max(100, Math.Abs(c * dx - M[0].Frequency)) * (Math.Pow(Math.Abs(I1[c] - I[c]), 2.0));
@@ -1037,7 +1037,7 @@ namespace harmonizer_mobile
                         switch (N2.Name)
                         {
                             case "TxfFile":
-                                TxfFile = N2.InnerXml;
+                                TxfFile = N2.InnerText;
                                 break;
 
                             case "CutoffX":

@@ -31,9 +31,12 @@ public class PDFViewer : ContentPage
         Padding = new Thickness(0, 20);
 
         // Create a Grid to hold the title, the PDF web view and the close button
+        Grid.SetRow(_webView, 1);
+        Grid.SetRow(_closeButton, 2);
         Content = new Grid
         {
             Margin = new Thickness(20),
+            RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) },
             Children =
             {
                 new Label { Text = title, FontSize = 20 },

@@ -9,9 +9,9 @@ namespace harmonizer_mobile
         {
             try
             {
-                // Commas are changed to points so either decimal mark parses; the result still
-                // depends on the current culture. Unparsable text gives 0.
-                return Convert.ToDouble(Text.Replace(',', '.'));
+                // Commas are changed to points so either decimal mark parses, whatever the current
+                // culture. Unparsable text gives 0.
+                return Convert.ToDouble(Text.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -435,15 +435,15 @@ namespace harmonizer_mobile
                     // Cases 3 and 4 compute in radians and convert to degrees afterwards, unlike
                     // cases 1 and 2. With an offset, the asin argument must stay in [-1, 1] or the
                     // result is NaN.
-                    OrientationAngle = -Math.Asin(1.0 - (MidCutAngle + Cut.WidthOfCut) / (Tool.CutDiameter * 0.5));
-                    WidthOfCutAngle = -Math.Asin(1.0 - (MidCutAngle) / (Tool.CutDiameter * 0.5));
+                    OrientationAngle = Math.Asin(1.0 - (MidCutAngle + Cut.WidthOfCut) / (Tool.CutDiameter * 0.5));
+                    WidthOfCutAngle = Math.Asin(1.0 - (MidCutAngle) / (Tool.CutDiameter * 0.5));
                     OrientationAngle = OrientationAngle * 180.0 / Math.PI;
                     WidthOfCutAngle = WidthOfCutAngle * 180.0 / Math.PI;
                     break;
                 case 4:
                     MidCutAngle = Cut.FacingOffset;
-                    OrientationAngle = -Math.Asin(1.0 - (MidCutAngle + Cut.WidthOfCut) / (Tool.CutDiameter * 0.5));
-                    WidthOfCutAngle = -Math.Asin(1.0 - (MidCutAngle) / (Tool.CutDiameter * 0.5));
+                    OrientationAngle = Math.Asin(1.0 - (MidCutAngle + Cut.WidthOfCut) / (Tool.CutDiameter * 0.5));
+                    WidthOfCutAngle = Math.Asin(1.0 - (MidCutAngle) / (Tool.CutDiameter * 0.5));
                     OrientationAngle = OrientationAngle * 180.0 / Math.PI;
                     WidthOfCutAngle = WidthOfCutAngle * 180.0 / Math.PI;
                     break;

@@ -1009,7 +1009,7 @@ namespace harmonizer_mobile
                     }
                     // Only adjacent kept frequencies are joined into a segment. A gap over 1.01
                     // frequency steps means a run of skipped points lies between them.
-                    if ((Math.Min(nn, freqprev) <= SpeedMax && Math.Max(nn, freqprev) >= SpeedMin) && n - freqnext < FregRes * 1.01)
+                    if ((Math.Min(nn, freqprev) <= SpeedMax && Math.Max(nn, freqprev) >= SpeedMin) && freqnext - n < FregRes * 1.01)
                     {
                         NonFound = true;
                         //Add Lobes
@@ -1147,6 +1147,12 @@ namespace harmonizer_mobile
             }
             else
             {
+                StabilityLobesTlusty(S.f,
+                    settings.RpmMin, settings.RpmMax, settings.RpmIncrement1D,
+                    S.FRFxxReal, S.FRFxxImag,
+                    S.FRFxxReal, S.FRFxxImag,
+                    Material, settings.Cut, settings.Tool, settings.FrfLobes, out iSpeedMin, out iSpeedMax,
+                    out S.StabilityMap1D, out S.ChatterFreqs1D);
                 for (i = 0; i < S.StabilityMap1D.Length; i++)
                 {
                     S.StabilityMap1D[i] = S.StabilityMap1D[i] / 0.37461;
@@ -1166,7 +1172,7 @@ namespace harmonizer_mobile
                 double ap = S.StabilityMap1D[n2];
 
                 // negative -> instant unstable
-                S.StabMap[i] = settings.ApSteps;
+                S.StabMap[i] = -1;
 
                 for (j = 0; j < settings.ApSteps; j++)
                 {

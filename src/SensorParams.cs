@@ -116,8 +116,7 @@ namespace harmonizer_mobile
             HighPass = S.HighPass;
         }
         /// <summary>
-        /// Numeric fields match within a relative 1e-6. With a negative value, upper and lower swap
-        /// roles and nothing matches, and a zero value must match exactly. Passing a
+        /// Numeric fields match within a relative 1e-6, and a zero value must match exactly. Passing a
         /// non-SensorParams throws InvalidCastException.
         /// </summary>
         public override bool Equals(object obj)
@@ -131,13 +130,13 @@ namespace harmonizer_mobile
             if (p2.Name != Name)
                 return false;
 
-            if (p2.CalFactor < CalFactor * upper || p2.CalFactor > CalFactor * lower)
+            if (Math.Abs(p2.CalFactor - CalFactor) > Math.Abs(CalFactor) * (lower - 1))
                 return false;
 
-            if (p2.Offset < Offset * upper || p2.Offset > Offset * lower)
+            if (Math.Abs(p2.Offset - Offset) > Math.Abs(Offset) * (lower - 1))
                 return false;
 
-            if (p2.Delay < Delay * upper || p2.Delay > Delay * lower)
+            if (Math.Abs(p2.Delay - Delay) > Math.Abs(Delay) * (lower - 1))
                 return false;
 
             if (p2.UnitNum != UnitNum)
@@ -181,13 +180,13 @@ namespace harmonizer_mobile
             if (p2.Name.CompareTo(Name) != 0)
                 equalName = 0;
 
-            if (p2.CalFactor < CalFactor * upper || p2.CalFactor > CalFactor * lower)
+            if (Math.Abs(p2.CalFactor - CalFactor) > Math.Abs(CalFactor) * (lower - 1))
                 equalValues = 0;
 
-            if (p2.Offset < Offset * upper || p2.Offset > Offset * lower)
+            if (Math.Abs(p2.Offset - Offset) > Math.Abs(Offset) * (lower - 1))
                 equalValues = 0;
 
-            if (p2.Delay < Delay * upper || p2.Delay > Delay * lower)
+            if (Math.Abs(p2.Delay - Delay) > Math.Abs(Delay) * (lower - 1))
                 equalValues = 0;
 
             if (p2.UnitNum != UnitNum)
@@ -243,7 +242,7 @@ namespace harmonizer_mobile
                     switch (child.Name)
                     {
                         case "Name":
-                            Name = child.InnerXml;
+                            Name = child.InnerText;
                             break;
 
                         case "CalibrationFactor":
@@ -392,7 +391,7 @@ namespace harmonizer_mobile
 
             if (UnitNum >= 2)
             {
-                if (UnitDen == 1)
+                if (UnitDen == 0)
                     CalUPV *= 1000;
                 else if (UnitNum == 1)
                     CalUPV *= 1000;

@@ -158,7 +158,7 @@ namespace harmonizer_mobile
         /// <summary>
         /// Reads the Index-th (zero-based) SoundParameters element of Doc. Returns -1 when there is
         /// no such element, 1 when any child failed to parse, else 0. Absent children leave their
-        /// fields as they were.
+        /// fields as they were, but the four sound arrays start out null.
         /// </summary>
         public int FileRead(XmlDocument Doc, Int32 Index)
         {
@@ -171,10 +171,10 @@ namespace harmonizer_mobile
             newCI.NumberFormat.NumberDecimalSeparator = ".";
             Thread.CurrentThread.CurrentCulture = newCI;
 
-            // Only A and B are cleared before reading. C and D keep their previous arrays unless
-            // the element supplies them.
             SoundDataA = null;
             SoundDataB = null;
+            SoundDataC = null;
+            SoundDataD = null;
 
             XmlNodeList nodeList = Doc.GetElementsByTagName("SoundParameters");
 

@@ -66,7 +66,7 @@ namespace harmonizer_mobile
                     for (int i = 0; i < Mapping.GetLength(0); i++)
                     {
                         if (Mapping[i, 2] == child.Name)
-                            ParseData.FromString(this, Mapping[i, 0], child.InnerXml, Mapping[i, 3]);
+                            ParseData.FromString(this, Mapping[i, 0], child.InnerText, Mapping[i, 3]);
                     }
                 }
             }

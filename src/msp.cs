@@ -999,7 +999,7 @@ namespace harmonizer_mobile
                     // linearly, wrapping around modulo AverPoints.
                     xi = (int)Math.Floor((double)(i + fr) * AverPoints / Period);
                     poin = ((double)(i + fr) * AverPoints / Period) - xi;
-                    Data[i + b1] = Data[i + b1] - Average[(int)(((double)(i + fr) * AverPoints / Period) % AverPoints)] * (1 - poin) - Average[(int)(((double)(i + fr + 1) * AverPoints / Period) % AverPoints)] * poin;
+                    Data[i + b1] = Data[i + b1] - Average[(int)(((double)(i + fr) * AverPoints / Period) % AverPoints)] * (1 - poin) - Average[(int)((xi + 1) % AverPoints)] * poin;
                 }
 
                 if (Section == 0)
@@ -1234,8 +1234,7 @@ namespace harmonizer_mobile
                 return;
             }
 
-            // This length check allows an array one shorter than FFTLength.
-            if (DataArray.Length < FFTLength - 1)
+            if (DataArray.Length < FFTLength)
             {
                 return;
             }
@@ -1360,7 +1359,7 @@ namespace harmonizer_mobile
                 for (i = 0; i < (ndim); i++)
                 {
                     // Power is the square of the Format 0 magnitude, that is |X|²/ndim².
-                    DataArray[i] = (Complex[i * 2] * Complex[i * 2] + Complex[i * 2 + 1] * Complex[i * 2 + 1]) / (ndim * ndim);
+                    DataArray[i] = (Complex[i * 2] * Complex[i * 2] + Complex[i * 2 + 1] * Complex[i * 2 + 1]) / ((double)ndim * ndim);
                     DataArray[i + ndim] = Math.Atan2(Complex[i * 2 + 1], Complex[i * 2]);
                 }
             }

@@ -64,6 +64,45 @@ public class AnalysisRuleTests : PhoneTestBase
     }
 }
 
+public class AnalysisWithoutDataTests : PhoneTestBase
+{
+    [Fact]
+    public void FilteringWithTheSpindleStoppedAndEstimatingBeforeAnySpectrumFinish()
+    {
+        Assert.True(Task.Run(() => Phone.Run(() =>
+        {
+            App.CP[0].FFTSize = 14;
+            App.SP[0].SoundFreq = 44100;
+            App.CP[0].SpindleFilterWidth = 4;
+            App.MP[0].TunedSpeed = 0;
+            App.FFT_Raw = new double[16384];
+            App.FilterData();
+            App.FFT_Chatter = null;
+            App.EstimateChatterThreshold();
+        })).Wait(5000));
+    }
+
+    [Fact]
+    public void AFilteredOutFirstToothPassingHarmonicRaisesNoResonanceRatioAlarm()
+    {
+        int alarm = Phone.Run(() =>
+        {
+            App.CP[0].FFTSize = 14;
+            App.SP[0].SoundFreq = 44100;
+            App.MP[0].TunedSpeed = 1200;
+            App.Tool[0].SetFlutes(4);
+            (App.CP[0].ResonanceHarmonics, App.CP[0].ResonanceLobeWidth, App.CP[0].ResonanceSOH, App.CP[0].ResonanceValue, App.CP[0].ResonanceRatio) = (5, 10, 1, 1e9, 2);
+            App.FFT_Raw = new double[16384];
+            App.FFT_Resonance = new double[8192];
+            // 80 Hz tooth passing lies at bin 30; only its second harmonic, bin 59, is heard.
+            for (int bin = 57; bin <= 62; bin++) App.FFT_Resonance[bin] = 1000;
+            App.IncrementAlarms();
+            return App.AlarmResonance[9];
+        });
+        Assert.Equal(0, alarm);
+    }
+}
+
 public class TimerTests : PhoneTestBase
 {
     [Fact]

@@ -56,13 +56,15 @@ public class FileTests : PhoneTestBase
         Phone.Run(() =>
         {
             App.Num = 1;
+            App.HP.Description = "Face & <pocket>";
             for (int r = 0; r <= 1; r++)
             {
+                App.MP[r].MaxDepthOfCut = 0.0025;
                 App.MP[r].SpindleSpeed = App.MP[r].TunedSpeed = 9000 + r;
                 App.CP[r].SpindleSpeedTune = 0;
                 App.Tool[r].SetFlutes(2 + r);
                 App.Material[r].Ks = 7e8 + r;
-                App.Machine[r].Model = "Mill " + r;
+                App.Machine[r].Model = "Mill & " + r;
                 App.Holder[r].Name = "Holder " + r;
                 App.CP[r].ChatterFreq[0] = 1400 + r;
                 App.SP[r].SoundDataA = new short[] { 1, -2, 3, (short)r };
@@ -74,6 +76,17 @@ public class FileTests : PhoneTestBase
         Load("first.hr4");
         Phone.Run(() => App.Save(second));
         Assert.Equal(File.ReadAllText(first), File.ReadAllText(second));
+        Assert.Equal(("Face & <pocket>", "Mill & 1", 0.0025), Phone.Run(() => (App.HP.Description, App.Machine[1].Model, App.MP[1].MaxDepthOfCut)));
+    }
+
+    [Fact]
+    public void ClosingThePickerAnswersNoFile()
+    {
+        var picked = Phone.Run(() => CustomFilePicker.PickAsync(new CustomFilePicker.FilePickerOptions { Directory = DataFolder, Extension = ".hr4" }));
+        Assert.True(Phone.WaitFor(() => Phone.TopPage is FilePickerPage, 5));
+        Phone.Tap("Close");
+        Assert.True(picked.Wait(5000));
+        Assert.Null(picked.Result);
     }
 
     [Fact]

@@ -89,6 +89,8 @@ public class OptionsTests : PhoneTestBase
             .GetField("_webView", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             .GetValue(Phone.TopPage) is Microsoft.Maui.Controls.WebView w ? w.Source : null);
         Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, source.Url)));
+        Assert.Equal(new[] { 0, 1, 2 }, Phone.Run(() => ((Microsoft.Maui.Controls.Grid)((Microsoft.Maui.Controls.ContentPage)Phone.TopPage).Content)
+            .Children.Select(c => Microsoft.Maui.Controls.Grid.GetRow((Microsoft.Maui.Controls.BindableObject)c)).ToArray()));
         Phone.Tap("Close");
         Assert.True(Phone.WaitFor(() => Phone.TopPage is MainPage, 5));
     }

@@ -117,3 +117,93 @@ public class PgmlUpdateTests
         else Assert.True(runs[1].ShadedLobes[i, j] > before);
     }
 }
+
+public class LobeTests
+{
+    static PgmlSampleClass LobeOf(PgmlEngine engine)
+    {
+        var sample = new PgmlSampleClass(engine.PriorDist.Mean);
+        engine.PgmlStabilityLobe(sample, engine.Settings);
+        return sample;
+    }
+
+    [Fact]
+    public void TheOtherFrfTypeStillGivesALobe()
+    {
+        var engine = PgmlTests.ZeroCovarianceEngine();
+        engine.Settings.FrfType = 1;
+        engine.Settings.ApMax = 0.05;
+        var sample = LobeOf(engine);
+        Assert.Equal(engine.Settings.RpmSteps, sample.StabMap.Length);
+        Assert.Contains(sample.StabMap, row => row < engine.Settings.ApSteps - 1);
+    }
+
+    [Fact]
+    public void ALimitBelowTheShallowestDepthChattersAtEveryDepth()
+    {
+        var engine = PgmlTests.ZeroCovarianceEngine();
+        engine.Settings.ApMin = 0.006;
+        engine.Settings.ApMax = 0.05;
+        var run = new PgmlRunClass();
+        run.Samples.Add(LobeOf(engine));
+        run.Samples[0].Weight = 1;
+        engine.CalcShadedLobes(run);
+        for (int i = 0; i < engine.Settings.RpmSteps; i++)
+            Assert.Contains(Enumerable.Range(0, engine.Settings.ApSteps), j => run.ShadedLobes[i, j] == 0);
+        Assert.Contains(run.Samples[0].StabMap, row => row == -1);
+    }
+
+    static (double[] Freqs, double[] Real, double[] Imag) Frf(params double[] modeHz)
+    {
+        var f = Enumerable.Range(0, 600).Select(i => 200.0 + 5 * i).ToArray();
+        var re = new double[f.Length];
+        var im = new double[f.Length];
+        foreach (double hz in modeHz)
+            for (int i = 0; i < f.Length; i++)
+            {
+                double r = f[i] / hz, d = Math.Pow(1 - r * r, 2) + Math.Pow(0.1 * r, 2);
+                re[i] += (1 - r * r) / d / 5e6;
+                im[i] -= 0.1 * r / d / 5e6;
+            }
+        return (f, re, im);
+    }
+
+    [Fact]
+    public void AFacingCutWithoutOffsetIsTheHalfCutOnTheSameSide()
+    {
+        var (f, re, im) = Frf(1300);
+        var tool = new ToolParams { CutDiameter = 0.02 };
+        tool.SetFlutes(3);
+        double[] Lobe(int cutType)
+        {
+            var cut = new CutParams { CutType = cutType, WidthOfCut = 0.01, FacingOffset = 0 };
+            TxfCalcs.StabilityLobesAvgForce(f, 5000, 18000, 10, re, im, re, im, cut, new MaterialParams { Ks = 6e8, ForceAngle = 22 },
+                tool, 10, out _, out _, out double[] lobe, out _);
+            return lobe;
+        }
+        Assert.Equal(Lobe(2), Lobe(3));
+    }
+
+    [Fact]
+    public void LobesOfTwoSeparateModesAreNotJoinedAcrossTheGap()
+    {
+        var tool = new ToolParams { CutDiameter = 0.02 };
+        tool.SetFlutes(3);
+        var material = new MaterialParams { Ks = 6e8, ForceAngle = 22 };
+        double[] Lobe(double[] f, double[] re, double[] im)
+        {
+            PgmlEngine.StabilityLobesTlusty(f, 5000, 40000, 10, re, im, re, im, material, new CutParams(), tool, 3, out _, out _, out double[] lobe, out _);
+            return lobe;
+        }
+        var (f, re, im) = Frf(500, 2500);
+        var low = (double[])re.Clone();
+        var high = (double[])re.Clone();
+        for (int i = 0; i < f.Length; i++)
+            if (f[i] > 1500) low[i] = 1; else high[i] = 1;
+
+        double[] both = Lobe(f, re, im), lowOnly = Lobe(f, low, im), highOnly = Lobe(f, high, im);
+        // Speeds that neither band's lobes reach keep no limit.
+        Assert.Equal(lowOnly.Zip(highOnly, Math.Min).Count(double.IsFinite), both.Count(double.IsFinite));
+        Assert.Contains(both, limit => !double.IsFinite(limit));
+    }
+}

@@ -29,7 +29,9 @@ public class RegulateTests : PhoneTestBase
             Assert.Equal(1, App.CP[0].ChatterStatus);
             Assert.InRange(App.CP[0].ChatterFreq[0], 1395, 1405);
             Assert.Equal(9, App.PreferencesParams.RegulationsPurchased);
+            Assert.Equal(App.MP[0].DepthOfCut, App.MP[1].DepthOfCut);
         });
+        Assert.Matches("CHATTERED AT 1[34]\\d\\d HZ!$", Screen(1));
         // 1400 Hz with 4 flutes lies on the second lobe at 21000 / 2 rpm, give or take 10 %,
         // outside the 5 % band around the tuned speed.
         int speed = Phone.Run(() => App.CP[1].HarmonizerSpeed);
@@ -39,6 +41,7 @@ public class RegulateTests : PhoneTestBase
 
         Phone.Tap("Enter");
         Assert.Contains("New Feed:", Phone.Screen());
+        Assert.Matches("CHATTERED AT 1[34]\\d\\d HZ!$", Screen(1));
     }
 
     [Fact]
@@ -147,6 +150,19 @@ public class AnalyseTests : PhoneTestBase
         Assert.Equal("Max. Threshold: 18182", Screen(2));
         Fn("Threshold");
         Assert.StartsWith("Threshold Method", Screen(1));
+    }
+
+    [Fact]
+    public void ConfirmingAFractionalEstimationFactorKeepsIt()
+    {
+        EnterCut();
+        Phone.Run(() => { App.CP[0].EstimationFactor = 2.5; App.State = MainPage.States.ChatterNotFound; });
+        Fn("Reselect");
+        Enter("2");
+        Enter("2");
+        Assert.Equal("Threshold Estimation Factor:", Screen(1));
+        Phone.Tap("Enter");
+        Assert.Equal(2.5, Phone.Run(() => App.CP[0].EstimationFactor));
     }
 
     [Fact]

@@ -20,6 +20,27 @@ public class SignalTests
         Assert.Equal(amplitude, data[k], 6);
         Assert.True(data[k - 3] < 1e-9 && data[k + 3] < 1e-9);
     }
+
+    [Fact]
+    public void PowerOfALongFftIsTheSquaredAmplitude()
+    {
+        const int n = 131072, k = 1000;
+        var data = new double[n];
+        for (int i = 0; i < n; i++) data[i] = 2 * Math.Cos(2 * Math.PI * k * i / n);
+
+        msp.FFT(data, 0, 1);
+
+        Assert.Equal(4, data[k], 6);
+    }
+
+    [Fact]
+    public void NumbersInFilesReadTheSameUnderACommaCulture()
+    {
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(1.5, ParseXML.GetDouble("1.5")); }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+    }
 }
 
 public class FileRoundTripTests
@@ -104,5 +125,54 @@ public class FileRoundTripTests
         Assert.Equal(run.ShadedLobes, read.ShadedLobes);
         Assert.Equal(run.Samples[0].Values, read.Samples[0].Values);
         Assert.Equal(3, read.Samples[0].Weight);
+    }
+}
+
+public class ParamsRuleTests
+{
+    [Fact]
+    public void SoundReadWithoutChannelsCAndDDropsTheOldOnes()
+    {
+        var doc = FileRoundTripTests.Write(new SoundParams { SoundDataA = new short[] { 1, 2 } }.FileWrite);
+        var read = new SoundParams { SoundDataC = new short[] { 5 }, SoundDataD = new short[] { 6 } };
+        read.FileRead(doc, 0);
+        Assert.Equal(new short[] { 1, 2 }, read.SoundDataA);
+        Assert.Null(read.SoundDataC);
+        Assert.Null(read.SoundDataD);
+    }
+
+    [Fact]
+    public void MillingParamsCopyKeepsTheTunedSpeed()
+    {
+        var copy = new MillingParams();
+        copy.Copy(new MillingParams { SpindleSpeed = 10000, TunedSpeed = 10120 });
+        Assert.Equal(10120, copy.TunedSpeed);
+    }
+
+    [Fact]
+    public void ASensorWithNegativeValuesMatchesItsCopy()
+    {
+        var sensor = new SensorParams { CalFactor = -2.5, Offset = -0.1, Delay = 0.002 };
+        var copy = new SensorParams();
+        copy.Copy(sensor);
+        Assert.True(sensor.Equals(copy));
+        Assert.Equal(3, sensor.Compare(copy));
+        copy.Offset = -0.2;
+        Assert.False(sensor.Equals(copy));
+    }
+
+    [Fact]
+    public void OnlyAUnitOverMillivoltsIsScaledToVolts()
+    {
+        Assert.Equal(2000, new SensorParams { CalFactor = 2, UnitNum = 2, UnitDen = 0 }.GetUnitsPerVolt());
+        Assert.Equal(2, new SensorParams { CalFactor = 2, UnitNum = 2, UnitDen = 1 }.GetUnitsPerVolt());
+    }
+
+    [Fact]
+    public void FitErrorOfANullModeListComesFromTheResidualsAlone()
+    {
+        var real = new double[64];
+        var imag = new double[64];
+        Assert.Equal(0, ModalParams.ErrorValue(null, new ModeShape(), new ModeShape(), 1, real, imag, 10, 0, 640, 100));
     }
 }
