@@ -124,7 +124,6 @@ namespace harmonizer_mobile
 
             SensorParams p2 = (SensorParams)obj;
 
-            double upper = 0.999999;
             double lower = 1.000001;
 
             if (p2.Name != Name)
@@ -172,7 +171,6 @@ namespace harmonizer_mobile
 
             SensorParams p2 = (SensorParams)obj;
 
-            double upper = 0.999999;
             double lower = 1.000001;
 
 
