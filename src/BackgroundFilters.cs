@@ -63,7 +63,7 @@ public class BackgroundFilters
     {
         for (int c = 0; c < 10; c++)
         {
-            bw.Write((Int32)this.Type[c]);
+            bw.Write(this.Type[c]);
             bw.Write(this.Frequency[c]);
             bw.Write(this.Width[c]);
         }

@@ -363,7 +363,7 @@ namespace harmonizer_mobile
 				if (prevSpeed <= Speed && TorqueSpeed[i] >= Speed)
 				{
 					// Found the point that Speed lies between.  Interpolate
-					return (prevTorque + ((TorqueValue[i] - prevTorque) * ((Speed - prevSpeed) / ((double)TorqueSpeed[i] - prevSpeed))));
+					return (prevTorque + ((TorqueValue[i] - prevTorque) * ((Speed - prevSpeed) / (TorqueSpeed[i] - prevSpeed))));
 				}
 				prevSpeed = TorqueSpeed[i];
 				prevTorque = TorqueValue[i];
@@ -659,14 +659,14 @@ namespace harmonizer_mobile
 			}
 			// Establish a culture with decimal separator dot
 
-			System.Xml.XmlNode MachNode = (System.Xml.XmlNode)Node.FirstChild;
+			System.Xml.XmlNode MachNode = Node.FirstChild;
 			// The current thread culture is changed so culture-dependent parsing inside ParseData
-			// reads '.' as the decimal point. temp2 keeps the original culture for restoring on
+			// reads '.' as the decimal point. oldCulture keeps the original culture for restoring on
 			// both the success and failure paths.
-			CultureInfo temp1 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-			CultureInfo temp2 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-			temp1.NumberFormat.NumberDecimalSeparator = ".";
-			Thread.CurrentThread.CurrentCulture = temp1;
+			CultureInfo dotCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+			CultureInfo oldCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+			dotCulture.NumberFormat.NumberDecimalSeparator = ".";
+			Thread.CurrentThread.CurrentCulture = dotCulture;
 
 			try
 			{
@@ -687,7 +687,7 @@ namespace harmonizer_mobile
 							// element stay at 0 speed and 0 torque but still occupy a slot.
 							TorqueSpeed = new int[MachNode.ChildNodes.Count];
 							TorqueValue = new double[MachNode.ChildNodes.Count];
-							n2 = (System.Xml.XmlNode)MachNode.FirstChild;
+							n2 = MachNode.FirstChild;
 							i = 0;
 							while (i < MachNode.ChildNodes.Count)
 							{
@@ -707,7 +707,7 @@ namespace harmonizer_mobile
 					}
 					else if (MachNode.Name == "SpindleOption")
 					{
-						MachineOption = (string)MachNode.InnerText;
+						MachineOption = MachNode.InnerText;
 					}
 					else if (MachNode.Name == "Power")
 					{
@@ -755,10 +755,10 @@ namespace harmonizer_mobile
 			{
 				// On any parse error the fields already read stay assigned, so the object may hold
 				// a partial mix of old and new values.
-				Thread.CurrentThread.CurrentCulture = temp2;   // Restore old culture
+				Thread.CurrentThread.CurrentCulture = oldCulture;   // Restore old culture
 				return (-1);
 			}
-			Thread.CurrentThread.CurrentCulture = temp2;   // Restore old culture
+			Thread.CurrentThread.CurrentCulture = oldCulture;   // Restore old culture
 			// Numeric interface codes from files are converted to names before negatives are
 			// clamped; the order between the two steps does not matter.
 			FixInterface();
@@ -774,10 +774,10 @@ namespace harmonizer_mobile
 		{
 			int i;
 			// Establish a culture with decimal separator dot
-			CultureInfo temp1 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-			CultureInfo temp2 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-			temp1.NumberFormat.NumberDecimalSeparator = ".";
-			Thread.CurrentThread.CurrentCulture = temp1;
+			CultureInfo dotCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+			CultureInfo oldCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+			dotCulture.NumberFormat.NumberDecimalSeparator = ".";
+			Thread.CurrentThread.CurrentCulture = dotCulture;
 
 			ClearNegativeValues();	// Make sure there are no negative or goofy numbers!
 			w.WriteStartElement("", "MachineParameters", "");
@@ -812,7 +812,7 @@ namespace harmonizer_mobile
 			w.WriteEndElement();
 
 			// Restore old culture
-			Thread.CurrentThread.CurrentCulture = temp2;
+			Thread.CurrentThread.CurrentCulture = oldCulture;
 		}
 	}
 }

@@ -63,36 +63,36 @@ namespace harmonizer_mobile {
             ToolInsertGrade = "";
 
             Name = "Default Material";
-            Ks = (double)7.0E06;            //maximum value
-            LowImmersionKs = (double)0.0;
-            ForceAngle = (double)0.0;       //0.0 takes a default
-            ThermalConduct = (double)0.0;
-            SpecificHeat = (double)0.0;
-            SurfaceSpeed = (double)0.0;     //maximum value
-            SurfaceMin = (double)0.0;
-            HardnessMax = (double)0.0;
-            HardnessMin = (double)0.0;
+            Ks = 7.0E06;            //maximum value
+            LowImmersionKs = 0.0;
+            ForceAngle = 0.0;       //0.0 takes a default
+            ThermalConduct = 0.0;
+            SpecificHeat = 0.0;
+            SurfaceSpeed = 0.0;     //maximum value
+            SurfaceMin = 0.0;
+            HardnessMax = 0.0;
+            HardnessMin = 0.0;
 
-            PDcoeff = (double)0.0;
-            PDlambda = (double)0.0;
+            PDcoeff = 0.0;
+            PDlambda = 0.0;
 
             ChipThinning = 0;
             ToolDiameters = "";
             //ap/ae window specific variables
-            SlotAp = (double)0.0;
-            SlotAe = (double)0.0;
-            SlotAB = (double)0.0;
-            SlotMaxVel = (double)0.0;
+            SlotAp = 0.0;
+            SlotAe = 0.0;
+            SlotAB = 0.0;
+            SlotMaxVel = 0.0;
             SlotFPTs = "";
-            ProfileAp = (double)0.0;
-            ProfileAe = (double)0.0;
-            ProfileAB = (double)0.0;
-            ProfileMaxVel = (double)0.0;
+            ProfileAp = 0.0;
+            ProfileAe = 0.0;
+            ProfileAB = 0.0;
+            ProfileMaxVel = 0.0;
             ProfileFPTs = "";
-            FinishAp = (double)0.0;
-            FinishAe = (double)0.0;
-            FinishAB = (double)0.0;
-            FinishMaxVel = (double)0.0;
+            FinishAp = 0.0;
+            FinishAe = 0.0;
+            FinishAB = 0.0;
+            FinishMaxVel = 0.0;
             FinishFPTs = "";
 
             UUID = "";
@@ -108,33 +108,33 @@ namespace harmonizer_mobile {
             // separators are always written, even between empty parts.
             string Temp = "";
 
-            if (CustName.Length > (int)0)
+            if (CustName.Length > 0)
                 Temp = CustName + " (";
 
-            if (Group.Length > (int)0)
+            if (Group.Length > 0)
                 Temp += Group;
 
             Temp += ", ";
 
-            if (ToolMake.Length > (int)0)
+            if (ToolMake.Length > 0)
                 Temp += ToolMake;
 
             Temp += ", ";
 
-            if (ToolSeries.Length > (int)0)
+            if (ToolSeries.Length > 0)
                 Temp += ToolSeries;
 
             Temp += ", ";
 
-            if (ToolInsertGrade.Length > (int)0)
+            if (ToolInsertGrade.Length > 0)
                 Temp += ToolInsertGrade;
 
             Temp += ", ";
 
-            if (Name.Length > (int)0)
+            if (Name.Length > 0)
                 Temp += Name;
 
-            if (CustName.Length > (int)0)
+            if (CustName.Length > 0)
                 Temp += ")";
 
             return (Temp);
@@ -179,7 +179,7 @@ namespace harmonizer_mobile {
             // 0.08 0.1", a 4 tool gets 0.05 (below the table), a 12 tool gets 0.08 and a 20 tool
             // gets 0.1.
             FPT = 0.0;
-            for (ToolCount = (int)0; ToolCount < diameters.Length; ToolCount++) {
+            for (ToolCount = 0; ToolCount < diameters.Length; ToolCount++) {
 
                 try {
                     TestDiameter = Convert.ToDouble(diameters[ToolCount]);
@@ -219,33 +219,33 @@ namespace harmonizer_mobile {
             ToolInsertGrade = "";
 
             Name = "";
-            Ks = (double)0.0;
-            LowImmersionKs = (double)0.0;
-            ForceAngle = (double)0.0;
-            SurfaceSpeed = (double)0.0;
-            SurfaceMin = (double)0.0;
-            HardnessMax = (double)0.0;
-            HardnessMin = (double)0.0;
-            PDcoeff = (double)0.0;
-            PDlambda = (double)0.0;
-            ThermalConduct = (double)0.0;
-            SpecificHeat = (double)0.0;
+            Ks = 0.0;
+            LowImmersionKs = 0.0;
+            ForceAngle = 0.0;
+            SurfaceSpeed = 0.0;
+            SurfaceMin = 0.0;
+            HardnessMax = 0.0;
+            HardnessMin = 0.0;
+            PDcoeff = 0.0;
+            PDlambda = 0.0;
+            ThermalConduct = 0.0;
+            SpecificHeat = 0.0;
             ChipThinning = 0;
             ToolDiameters = "";
-            SlotAp = (double)0.0;
-            SlotAe = (double)0.0;
-            SlotAB = (double)0.0;
-            SlotMaxVel = (double)0.0;
+            SlotAp = 0.0;
+            SlotAe = 0.0;
+            SlotAB = 0.0;
+            SlotMaxVel = 0.0;
             SlotFPTs = "";
-            ProfileAp = (double)0.0;
-            ProfileAe = (double)0.0;
-            ProfileAB = (double)0.0;
-            ProfileMaxVel = (double)0.0;
+            ProfileAp = 0.0;
+            ProfileAe = 0.0;
+            ProfileAB = 0.0;
+            ProfileMaxVel = 0.0;
             ProfileFPTs = "";
-            FinishAp = (double)0.0;
-            FinishAe = (double)0.0;
-            FinishAB = (double)0.0;
-            FinishMaxVel = (double)0.0;
+            FinishAp = 0.0;
+            FinishAe = 0.0;
+            FinishAB = 0.0;
+            FinishMaxVel = 0.0;
             FinishFPTs = "";
 
             UUID = "";
@@ -267,16 +267,16 @@ namespace harmonizer_mobile {
 
             Name = "";
             Ks = -1.0;
-            LowImmersionKs = (double)-1.0;
-            ForceAngle = (double)-1.0;
-            SurfaceSpeed = (double)-1.0;
-            SurfaceMin = (double)-1.0;
-            HardnessMax = (double)-1.0;
-            HardnessMin = (double)-1.0;
-            PDcoeff = (double)-1.0;
-            PDlambda = (double)-1.0;
-            ThermalConduct = (double)-1.0;
-            SpecificHeat = (double)-1.0;
+            LowImmersionKs = -1.0;
+            ForceAngle = -1.0;
+            SurfaceSpeed = -1.0;
+            SurfaceMin = -1.0;
+            HardnessMax = -1.0;
+            HardnessMin = -1.0;
+            PDcoeff = -1.0;
+            PDlambda = -1.0;
+            ThermalConduct = -1.0;
+            SpecificHeat = -1.0;
             ChipThinning = -1;
             ToolDiameters = "";
             SlotAp = -1.0;
@@ -683,7 +683,7 @@ namespace harmonizer_mobile {
                     // Each child element is matched by the XML name in column 2. Column 0 names
                     // the field to set and column 3 gives the format. Unknown elements are
                     // ignored, and the Alt XML column is not consulted here.
-                    for (Count = (int)0; Count < Mapping.GetLength(0); Count++) {  //Find matching variable
+                    for (Count = 0; Count < Mapping.GetLength(0); Count++) {  //Find matching variable
                         if (Mapping[Count, 2] == ChildNode.Name) {
                             // Fields not present in the XML keep their current values. To
                             // round-trip a file written by FileWrite, read it into a freshly
@@ -723,7 +723,7 @@ namespace harmonizer_mobile {
 
             w.WriteStartElement("", "MaterialParameters", "");
 
-            for (Count = (int)0; Count < Mapping.GetLength(0); Count++) {  //Find matching variable
+            for (Count = 0; Count < Mapping.GetLength(0); Count++) {  //Find matching variable
                 // Rows with an empty XML name, such as IncludePD and the scale rows, are never
                 // written.
                 if (Mapping[Count, 2].Length > 0) {                         //if XML name exists

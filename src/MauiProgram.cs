@@ -323,7 +323,6 @@ namespace harmonizer_mobile
 
         public int FileRead(System.Xml.XmlNode Node)
         {
-            int i;
             System.Xml.XmlNode np;
             if (Node.Name != "HarmonizerPreferences")
                 return (-1);

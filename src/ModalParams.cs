@@ -596,7 +596,7 @@ namespace harmonizer_mobile
         {
             // A mode with frequency 0 contributes nothing. Unset residuals rely on this.
             if (M.Frequency == 0) return;
-            int Lo = (int)Math.Max((double)0, FreqMin / dx);
+            int Lo = (int)Math.Max(0, FreqMin / dx);
             double Freq, k, c, DispMagSq;
             int Hi = (int)Math.Min(FreqMax / dx, R.Length);
 
@@ -678,7 +678,7 @@ namespace harmonizer_mobile
             if (Lo >= Points) Lo = Points - 1;
             if (Hi >= Points) Hi = Points - 1;
 
-            double k, Ratio, DispMagSq, SumErr, SumSig;
+            double Ratio, DispMagSq, SumErr, SumSig;
 
             // Work is done on a copy so the caller's measured data are left as they are.
             double[] Copy = new double[Points];
@@ -747,7 +747,7 @@ namespace harmonizer_mobile
             if (Lo >= Points) Lo = Points - 1;
             if (Hi >= Points) Hi = Points - 1;
 
-            double k, Ratio, DispMagSq, SumErr, SumSig;
+            double Ratio, DispMagSq, SumErr, SumSig;
 
 
             // Loop once through without the residual to determine if a new peak is really required
@@ -1005,7 +1005,7 @@ namespace harmonizer_mobile
                 Frequency = Pt3 * XScale;
                 // Damping is (f2² - f1²)/(2(f1² + f2²)). It uses bin indices because the ratio
                 // cancels the bin width. For example, bins 95 and 105 give 2000/40100, about 0.05.
-                Bw = (double)(Pt2 * Pt2 - Pt1 * Pt1);
+                Bw = Pt2 * Pt2 - Pt1 * Pt1;
                 Damping = Bw / (2 * (Pt1 * Pt1 + Pt2 * Pt2));
                 // From the imaginary value at resonance, -1/(2kζ), solved for k with a (1 - ζ²)
                 // correction.

@@ -55,10 +55,10 @@ namespace harmonizer_mobile
         public int FileRead(XmlNode Node)
         {
             if (Node == null || Node.Name != "ToolParameters") return (-1);
-            CultureInfo temp1 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-            CultureInfo temp2 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-            temp1.NumberFormat.NumberDecimalSeparator = ".";
-            Thread.CurrentThread.CurrentCulture = temp1;
+            CultureInfo dotCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+            CultureInfo oldCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+            dotCulture.NumberFormat.NumberDecimalSeparator = ".";
+            Thread.CurrentThread.CurrentCulture = dotCulture;
             try
             {
                 for (XmlNode child = Node.FirstChild; child != null; child = child.NextSibling)
@@ -72,24 +72,24 @@ namespace harmonizer_mobile
             }
             catch
             {
-                Thread.CurrentThread.CurrentCulture = temp2;
+                Thread.CurrentThread.CurrentCulture = oldCulture;
                 return (-1);
             }
-            Thread.CurrentThread.CurrentCulture = temp2;
+            Thread.CurrentThread.CurrentCulture = oldCulture;
             return (0);
         }
 
         public void FileWrite(XmlTextWriter w)
         {
-            CultureInfo temp1 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-            CultureInfo temp2 = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
-            temp1.NumberFormat.NumberDecimalSeparator = ".";
-            Thread.CurrentThread.CurrentCulture = temp1;
+            CultureInfo dotCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+            CultureInfo oldCulture = (CultureInfo)Thread.CurrentThread.CurrentCulture.Clone();
+            dotCulture.NumberFormat.NumberDecimalSeparator = ".";
+            Thread.CurrentThread.CurrentCulture = dotCulture;
             w.WriteStartElement("", "ToolParameters", "");
             for (int i = 0; i < Mapping.GetLength(0); i++)
                 w.WriteElementString(Mapping[i, 2], ParseData.ToString(this, Mapping[i, 0], Mapping[i, 2], Mapping[i, 3]));
             w.WriteEndElement();
-            Thread.CurrentThread.CurrentCulture = temp2;
+            Thread.CurrentThread.CurrentCulture = oldCulture;
         }
     }
 
