@@ -44,7 +44,7 @@ public class LobingDiagramModal : ContentPage
             statsGridView.Add(
                 new Label
                 {
-                    Text = (MP[i].DepthOfCut * (MetricUnits == 1 ? 1000.0 : 39.370078740157481102)).ToString("F3") +
+                    Text = (MP[i].DepthOfCut * (MetricUnits == 1 ? 1000.0 : harmonizer_mobile.Units.mToInches)).ToString("F3") +
                            (MetricUnits == 1 ? " mm" : " in")
                 }, 1, i + 1);
             // The last run is the current one, so its status cell stays blank because it has no
@@ -203,7 +203,7 @@ public class LobingDiagramModal : ContentPage
                 int xPos = (int)(i_width * (speed - MinX) / (MaxX - MinX));
                 // Uses the same unit conversion as the table, so dots line up with the depth value
                 // the table shows.
-                double doc = MP[i].DepthOfCut * (MetricUnits == 1 ? 1000.0 : 39.370078740157481102); // Convert to mm if needed
+                double doc = MP[i].DepthOfCut * (MetricUnits == 1 ? 1000.0 : harmonizer_mobile.Units.mToInches); // Convert to mm if needed
                 // Screen y grows downward, so depth is measured up from the bottom edge of the
                 // plot.
                 int yPos = i_height - (int)(i_height * ((doc - MinY) / (MaxY - MinY)));

@@ -46,7 +46,7 @@ public partial class MainPage : ContentPage
                             else if (PreferencesParams.MetricUnits == 1)
                                 MP[Num].MaxSpeed = (int)Math.Round(ParameterValue / (Tool[Num].CutDiameter * Math.PI));
                             else // Units are English
-                                MP[Num].MaxSpeed = (int)Math.Round(ParameterValue / (Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12));
+                                MP[Num].MaxSpeed = (int)Math.Round(ParameterValue / (Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12));
                             // Strategy 3 skips parameter 2 (Spindle Speed) and goes straight to
                             // parameter 3.
                             if (CP[Num].RegulationStrategy == 3) //Pre Gain Mapping Lobing
@@ -67,7 +67,7 @@ public partial class MainPage : ContentPage
                             else if (PreferencesParams.MetricUnits == 1)
                                 MP[Num].SpindleSpeed = (int)(0.5 + ParameterValue / (Tool[Num].CutDiameter * Math.PI));
                             else // Units are English
-                                MP[Num].SpindleSpeed = (int)(0.5 + ParameterValue / (Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12));
+                                MP[Num].SpindleSpeed = (int)(0.5 + ParameterValue / (Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12));
                             // The tuned speed starts equal to the entered speed so later
                             // regulation has a starting point.
                             MP[Num].TunedSpeed = MP[Num].SpindleSpeed;
@@ -108,7 +108,7 @@ public partial class MainPage : ContentPage
                                     if (PreferencesParams.MetricUnits == 1)
                                         MP[Num].ChipLoad = ParameterValue * 0.001;
                                     else
-                                        MP[Num].ChipLoad = ParameterValue * 0.0254;
+                                        MP[Num].ChipLoad = ParameterValue * Units.InchesTom;
                                     break;
                                 case 1:
                                     // Feedrate input (per minute) is divided by RPM × flutes to
@@ -118,7 +118,7 @@ public partial class MainPage : ContentPage
                                     if (PreferencesParams.MetricUnits == 1)
                                         MP[Num].ChipLoad = ParameterValue * 0.001 / (MP[Num].SpindleSpeed * Tool[Num].Flutes);
                                     else
-                                        MP[Num].ChipLoad = ParameterValue * 0.0254 / (MP[Num].SpindleSpeed * Tool[Num].Flutes);
+                                        MP[Num].ChipLoad = ParameterValue * Units.InchesTom / (MP[Num].SpindleSpeed * Tool[Num].Flutes);
                                     break;
                                 case 2:
                                     // The entry is a percentage of the tool diameter: 1 % of a
@@ -131,7 +131,7 @@ public partial class MainPage : ContentPage
                                     if (PreferencesParams.MetricUnits == 1)
                                         MP[Num].ChipLoad = ParameterValue * 0.001 / (Tool[Num].Flutes);
                                     else
-                                        MP[Num].ChipLoad = ParameterValue * 0.0254 / (Tool[Num].Flutes);
+                                        MP[Num].ChipLoad = ParameterValue * Units.InchesTom / (Tool[Num].Flutes);
                                     break;
                                 case 4:
                                     MP[Num].ChipLoad = ParameterValue * 0.01 * Tool[Num].CutDiameter / (Tool[Num].Flutes);
@@ -150,7 +150,7 @@ public partial class MainPage : ContentPage
                             if (PreferencesParams.MetricUnits == 1)
                                 Tool[Num].CutDiameter = ParameterValue * 0.001;
                             else
-                                Tool[Num].CutDiameter = ParameterValue / 39.37007874015748;
+                                Tool[Num].CutDiameter = ParameterValue / Units.mToInches;
                             NewParameter(Parameter + 1); // Material Group
                         }
                         else
@@ -311,7 +311,7 @@ public partial class MainPage : ContentPage
                             else if (PreferencesParams.MetricUnits == 1)
                                 MP[Num].MaxSpeed = (int)(ParameterValue / (Tool[Num].CutDiameter * Math.PI));
                             else // Units are English
-                                MP[Num].MaxSpeed = (int)(ParameterValue / (Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12));
+                                MP[Num].MaxSpeed = (int)(ParameterValue / (Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12));
                             PrepareToPreAnalyze();
                         }
                         else
@@ -325,7 +325,7 @@ public partial class MainPage : ContentPage
                             else if (PreferencesParams.MetricUnits == 1)
                                 MP[Num].SpindleSpeed = (int)(ParameterValue / (Tool[Num].CutDiameter * Math.PI));
                             else
-                                MP[Num].SpindleSpeed = (int)(ParameterValue / (Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12));
+                                MP[Num].SpindleSpeed = (int)(ParameterValue / (Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12));
                             MP[Num].TunedSpeed = MP[Num].SpindleSpeed;
                             PrepareToPreAnalyze();
                         }
@@ -404,13 +404,13 @@ public partial class MainPage : ContentPage
                     case 34:
                         // The upper limit is the tool diameter in the display units (mm or in). A
                         // cut cannot be wider than the cutter.
-                        double MaxWidthOfCut = (Tool[Num].CutDiameter) * (PreferencesParams.MetricUnits == 1 ? 1000.0 : 39.37007874015748);
+                        double MaxWidthOfCut = (Tool[Num].CutDiameter) * (PreferencesParams.MetricUnits == 1 ? 1000.0 : Units.mToInches);
                         if ((ParameterValue > 0) && (ParameterValue <= MaxWidthOfCut))
                         {
                             if (PreferencesParams.MetricUnits == 1)
                                 MP[Num].WidthOfCut = ParameterValue * 0.001;
                             else
-                                MP[Num].WidthOfCut = ParameterValue / 39.37007874015748;
+                                MP[Num].WidthOfCut = ParameterValue / Units.mToInches;
                             // The next parameter is set before the long computation so the screen
                             // already shows the next step underneath the popup.
                             NewParameter(Parameter + 1);
@@ -438,10 +438,10 @@ public partial class MainPage : ContentPage
 
                             // The maximum depth is shown in mm or inches for the diagram axis;
                             // MaxDepthOfCut is stored in metres.
-                            double Units = (PreferencesParams.MetricUnits == 1) ? MP[Num].MaxDepthOfCut * 1000.0 : MP[Num].MaxDepthOfCut / 0.0254;
+                            double MaxDepth = (PreferencesParams.MetricUnits == 1) ? MP[Num].MaxDepthOfCut * 1000.0 : MP[Num].MaxDepthOfCut / Units.InchesTom;
                             var modal = new LobingDiagramModal(Run,
                                                                MP[Num].MinSpeed, MP[Num].MaxSpeed,
-                                                               Units,
+                                                               MaxDepth,
                                                                Num, PreferencesParams.MetricUnits, MP, CP);
 
                             await Navigation.PushModalAsync(modal);
@@ -469,12 +469,12 @@ public partial class MainPage : ContentPage
                         {
                             // The depth is limited to MaxDepthOfCut converted to the display
                             // units.
-                            if (ParameterValue <= MP[Num].MaxDepthOfCut * (PreferencesParams.MetricUnits == 1 ? 1000.0 : 39.37007874015748))
+                            if (ParameterValue <= MP[Num].MaxDepthOfCut * (PreferencesParams.MetricUnits == 1 ? 1000.0 : Units.mToInches))
                             {
                                 if (PreferencesParams.MetricUnits == 1)
                                     MP[Num].DepthOfCut = ParameterValue * 0.001;
                                 else
-                                    MP[Num].DepthOfCut = ParameterValue / 39.37007874015748;
+                                    MP[Num].DepthOfCut = ParameterValue / Units.mToInches;
                                 State = States.RecordReady;
                             }
                             else
@@ -732,7 +732,7 @@ public partial class MainPage : ContentPage
                     if (PreferencesParams.MetricUnits == 1)
                         ParameterValue = MP[Num].MaxSpeed * (Math.PI * Tool[Num].CutDiameter);
                     else
-                        ParameterValue = MP[Num].MaxSpeed * (Math.PI * Tool[Num].CutDiameter) * 39.37007874015748 / 12;
+                        ParameterValue = MP[Num].MaxSpeed * (Math.PI * Tool[Num].CutDiameter) * Units.mToInches / 12;
                 }
                 break;
             case 2: // Spindle Speed
@@ -745,7 +745,7 @@ public partial class MainPage : ContentPage
                     if (PreferencesParams.MetricUnits == 1)
                         ParameterValue = MP[Num].SpindleSpeed * (Math.PI * Tool[Num].CutDiameter);
                     else // English Units
-                        ParameterValue = MP[Num].SpindleSpeed * (Math.PI * Tool[Num].CutDiameter) * 39.37007874015748 / 12;
+                        ParameterValue = MP[Num].SpindleSpeed * (Math.PI * Tool[Num].CutDiameter) * Units.mToInches / 12;
                 }
                 break;
             case 3: // Number of Flutes
@@ -760,21 +760,21 @@ public partial class MainPage : ContentPage
                         if (PreferencesParams.MetricUnits == 1)
                             ParameterValue = MP[Num].ChipLoad * 1000;
                         else // English units
-                            ParameterValue = MP[Num].ChipLoad * 39.37007874015748;
+                            ParameterValue = MP[Num].ChipLoad * Units.mToInches;
                         ParameterDecimal = (PreferencesParams.MetricUnits == 1) ? 3 : 4;
                         break;
                     case 1:
                         if (PreferencesParams.MetricUnits == 1)
                             ParameterValue = MP[Num].ChipLoad * 1000 * MP[Num].SpindleSpeed * Tool[Num].Flutes;
                         else
-                            ParameterValue = MP[Num].ChipLoad * 39.37007874015748 * MP[Num].SpindleSpeed * Tool[Num].Flutes;
+                            ParameterValue = MP[Num].ChipLoad * Units.mToInches * MP[Num].SpindleSpeed * Tool[Num].Flutes;
                         ParameterDecimal = 0;
                         break;
                     case 3:
                         if (PreferencesParams.MetricUnits == 1)
                             ParameterValue = MP[Num].ChipLoad * Tool[Num].Flutes * 1000;
                         else
-                            ParameterValue = MP[Num].ChipLoad * Tool[Num].Flutes * 39.37007874015748;
+                            ParameterValue = MP[Num].ChipLoad * Tool[Num].Flutes * Units.mToInches;
                         ParameterDecimal = (PreferencesParams.MetricUnits == 1) ? 3 : 4;
                         break;
                     case 2:
@@ -791,7 +791,7 @@ public partial class MainPage : ContentPage
                 if (PreferencesParams.MetricUnits == 1)
                     ParameterValue = Tool[Num].CutDiameter * 1000;
                 else // English Units
-                    ParameterValue = Tool[Num].CutDiameter * 39.37007874015748;
+                    ParameterValue = Tool[Num].CutDiameter * Units.mToInches;
                 ParameterDecimal = (PreferencesParams.MetricUnits == 1) ? 2 : 3;
                 break;
             case 6: // Material Group
@@ -834,7 +834,7 @@ public partial class MainPage : ContentPage
                 else if (PreferencesParams.MetricUnits == 1)
                     ParameterValue = MP[Num].MaxSpeed * (Math.PI * Tool[Num].CutDiameter);
                 else
-                    ParameterValue = MP[Num].MaxSpeed * (Math.PI * Tool[Num].CutDiameter) * 39.37007874015748 / 12;
+                    ParameterValue = MP[Num].MaxSpeed * (Math.PI * Tool[Num].CutDiameter) * Units.mToInches / 12;
                 break;
             case 29: // Target Speed
                 if (PreferencesParams.SurfaceSpeed == 0)
@@ -842,7 +842,7 @@ public partial class MainPage : ContentPage
                 else if (PreferencesParams.MetricUnits == 1)
                     ParameterValue = MP[Num].SpindleSpeed * (Math.PI * Tool[Num].CutDiameter);
                 else
-                    ParameterValue = MP[Num].SpindleSpeed * (Math.PI * Tool[Num].CutDiameter) * 39.37007874015748 / 12;
+                    ParameterValue = MP[Num].SpindleSpeed * (Math.PI * Tool[Num].CutDiameter) * Units.mToInches / 12;
                 break;
             case 30: // Regulation Strategy
                 ParameterValue = CP[Num].RegulationStrategy - 1;
@@ -866,7 +866,7 @@ public partial class MainPage : ContentPage
                 if (PreferencesParams.MetricUnits == 1)
                     ParameterValue = MP[Num].WidthOfCut * 1000;
                 else
-                    ParameterValue = MP[Num].WidthOfCut * 39.37007874015748;
+                    ParameterValue = MP[Num].WidthOfCut * Units.mToInches;
                 ParameterDecimal = (PreferencesParams.MetricUnits == 1) ? 2 : 3;
                 break;
             case 35:
@@ -877,7 +877,7 @@ public partial class MainPage : ContentPage
                 if (PreferencesParams.MetricUnits == 1)
                     ParameterValue = MP[Num].DepthOfCut * 1000;
                 else
-                    ParameterValue = MP[Num].DepthOfCut * 39.37007874015748;
+                    ParameterValue = MP[Num].DepthOfCut * Units.mToInches;
                 ParameterDecimal = 3;
                 break;
         }

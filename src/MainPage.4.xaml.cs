@@ -572,9 +572,9 @@ namespace harmonizer_mobile
                 }
                 else
                 {
-                    LbSumSpeed.Text = (MP[Num].SpindleSpeed * Math.PI * Tool[Num].CutDiameter * 39.37007874015748 / 12).ToString("F0") + " fpm";
-                    LbSumMaxSpeed.Text = (MP[Num].MaxSpeed * Math.PI * Tool[Num].CutDiameter * 39.37007874015748 / 12).ToString("F0") + " fpm";
-                    LbSumMinSpeed.Text = (MP[Num].MinSpeed * Math.PI * Tool[Num].CutDiameter * 39.37007874015748 / 12).ToString("F0") + " fpm";
+                    LbSumSpeed.Text = (MP[Num].SpindleSpeed * Math.PI * Tool[Num].CutDiameter * Units.mToInches / 12).ToString("F0") + " fpm";
+                    LbSumMaxSpeed.Text = (MP[Num].MaxSpeed * Math.PI * Tool[Num].CutDiameter * Units.mToInches / 12).ToString("F0") + " fpm";
+                    LbSumMinSpeed.Text = (MP[Num].MinSpeed * Math.PI * Tool[Num].CutDiameter * Units.mToInches / 12).ToString("F0") + " fpm";
                 }
             }
 
@@ -590,13 +590,13 @@ namespace harmonizer_mobile
                     if (PreferencesParams.MetricUnits == 1)
                         LbSumChipLoad.Text = (MP[Num].ChipLoad * 1000).ToString("F3") + " mm/tooth";
                     else
-                        LbSumChipLoad.Text = (MP[Num].ChipLoad * 39.37007874015748).ToString("F4") + " ipt";
+                        LbSumChipLoad.Text = (MP[Num].ChipLoad * Units.mToInches).ToString("F4") + " ipt";
                     break;
                 case 1:
                     if (PreferencesParams.MetricUnits == 1)
                         LbSumChipLoad.Text = (MP[Num].ChipLoad * 1000 * MP[Num].SpindleSpeed * Tool[Num].Flutes).ToString("F0") + " mm/min";
                     else
-                        LbSumChipLoad.Text = (MP[Num].ChipLoad * 39.37007874015748 * MP[Num].SpindleSpeed * Tool[Num].Flutes).ToString("F1") + " ipm";
+                        LbSumChipLoad.Text = (MP[Num].ChipLoad * Units.mToInches * MP[Num].SpindleSpeed * Tool[Num].Flutes).ToString("F1") + " ipm";
                     break;
                 case 2:
                     LbSumChipLoad.Text = ((MP[Num].ChipLoad / Tool[Num].CutDiameter) * 100).ToString("F2") + " %/tooth";
@@ -605,7 +605,7 @@ namespace harmonizer_mobile
                     if (PreferencesParams.MetricUnits == 1)
                         LbSumChipLoad.Text = (MP[Num].ChipLoad * Tool[Num].Flutes * 1000).ToString("F3") + " mm/rev";
                     else
-                        LbSumChipLoad.Text = (MP[Num].ChipLoad * Tool[Num].Flutes * 39.37007874015748).ToString("F4") + " ipr";
+                        LbSumChipLoad.Text = (MP[Num].ChipLoad * Tool[Num].Flutes * Units.mToInches).ToString("F4") + " ipr";
                     break;
                 case 4:
                     LbSumChipLoad.Text = ((MP[Num].ChipLoad * Tool[Num].Flutes / Tool[Num].CutDiameter) * 100).ToString("F2") + " %/rev";
@@ -615,7 +615,7 @@ namespace harmonizer_mobile
             if (PreferencesParams.MetricUnits == 1)
                 LbSumDiameter.Text = (Tool[Num].CutDiameter * 1000).ToString("F2") + " mm";
             else
-                LbSumDiameter.Text = (Tool[Num].CutDiameter * 39.37007874015748).ToString("F3") + " in";
+                LbSumDiameter.Text = (Tool[Num].CutDiameter * Units.mToInches).ToString("F3") + " in";
 
             // The material is recognised only by exact equality of PDlambda with these constants.
             // Any other value, including a near match read from a file, shows as "Other".
@@ -745,7 +745,7 @@ namespace harmonizer_mobile
                         if (PreferencesParams.MetricUnits == 1)
                             MP[Num].SpindleSpeed = (int)(0.5 + DispValue / (Tool[Num].CutDiameter * Math.PI));
                         else
-                            MP[Num].SpindleSpeed = (int)(0.5 + DispValue / (Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12));
+                            MP[Num].SpindleSpeed = (int)(0.5 + DispValue / (Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12));
                     }
 
                     // A machine limit of 0 or below means no limit on that side. The maximum is

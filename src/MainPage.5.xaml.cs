@@ -111,7 +111,7 @@ public partial class MainPage : ContentPage
                     // in feet). CutDiameter is in metres, and metres * 39.37 / 12 gives feet.
                     // Example: 600 fpm with a 0.0254 m (1 in) cutter gives 600 / (pi * 0.08333),
                     // which is about 2292 rpm.
-                    MP[Num].SpindleSpeed = (int)(temp / (Math.PI * Tool[Num].CutDiameter * 39.37007874015748 / 12.0) + 0.5); // Spindle speed is from feet/min
+                    MP[Num].SpindleSpeed = (int)(temp / (Math.PI * Tool[Num].CutDiameter * Units.mToInches / 12.0) + 0.5); // Spindle speed is from feet/min
                 };
                 // A machine limit of zero or less means no limit, so the clamp applies only when
                 // the limit is positive. The max clamp runs before the min clamp, so if MinSpeed
@@ -251,7 +251,7 @@ public partial class MainPage : ContentPage
                 }
                 else
                 {
-                    MP[Num].MaxDepthOfCut = Convert.ToDouble(TbMaxDoc.Text) / 39.37007874015748;
+                    MP[Num].MaxDepthOfCut = Convert.ToDouble(TbMaxDoc.Text) / Units.mToInches;
                 };
             }
             catch { }
@@ -748,7 +748,7 @@ public partial class MainPage : ContentPage
                     }
                     else
                     {
-                        myS1 = myS1 + " at " + (MP[ct].DepthOfCut * 39.37007874015748).ToString("F3") + " in";
+                        myS1 = myS1 + " at " + (MP[ct].DepthOfCut * Units.mToInches).ToString("F3") + " in";
                     };
                 };
                 if (Num == 0)
@@ -780,7 +780,7 @@ public partial class MainPage : ContentPage
                     }
                     else
                     {
-                        myS2 = myS2 + " at " + (MP[ct].DepthOfCut * 39.37007874015748).ToString("F3") + " in";
+                        myS2 = myS2 + " at " + (MP[ct].DepthOfCut * Units.mToInches).ToString("F3") + " in";
                     };
                 };
                 DisplayText("RECORDING " + Time.ToString("F2") + " seconds", myS2, "Run Number: " + (ct + 1).ToString());
@@ -810,7 +810,7 @@ public partial class MainPage : ContentPage
                     }
                     else
                     {
-                        myS2 = myS2 + " at " + (MP[ct].DepthOfCut * 39.37007874015748).ToString("F3") + " in";
+                        myS2 = myS2 + " at " + (MP[ct].DepthOfCut * Units.mToInches).ToString("F3") + " in";
                     };
                 };
                 if (CP[ct].DynamicThreshold == 1)
@@ -853,7 +853,7 @@ public partial class MainPage : ContentPage
                     }
                     else
                     {
-                        myS2 = myS2 + " at " + (MP[ct].DepthOfCut * 39.37007874015748).ToString("F3") + " in";
+                        myS2 = myS2 + " at " + (MP[ct].DepthOfCut * Units.mToInches).ToString("F3") + " in";
                     };
                 };
                 if (CP[ct].DynamicThreshold == 1)
@@ -894,7 +894,7 @@ public partial class MainPage : ContentPage
                     }
                     else
                     {
-                        myS1 = myS1 + " at " + (MP[Num].DepthOfCut * 39.37007874015748).ToString("F3") + " in";
+                        myS1 = myS1 + " at " + (MP[Num].DepthOfCut * Units.mToInches).ToString("F3") + " in";
                     };
                 };
                 myS2 = "Press ENTER for Results (You will be charged)";
@@ -940,7 +940,7 @@ public partial class MainPage : ContentPage
                 }
                 else
                 {
-                    myS2 = String.Format("New Surface Speed: {0:F0} fpm", CP[Num].HarmonizerSpeed * Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12);
+                    myS2 = String.Format("New Surface Speed: {0:F0} fpm", CP[Num].HarmonizerSpeed * Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12);
                 };
                 DisplayText(myS1, myS2, "Press Resel., Reset, Init., or Enter.");
                 break;
@@ -978,7 +978,7 @@ public partial class MainPage : ContentPage
                         }
                         else
                         {
-                            myS2 = String.Format("New Feed: {0:F4}ipt", MP[Num].ChipLoad * 39.37007874015748);
+                            myS2 = String.Format("New Feed: {0:F4}ipt", MP[Num].ChipLoad * Units.mToInches);
                         };
                         break;
                     case 1:
@@ -990,7 +990,7 @@ public partial class MainPage : ContentPage
                         }
                         else
                         {
-                            myS2 = String.Format("New Feed: {0:F2} ipm", CP[Num].HarmonizerSpeed * MP[Num].ChipLoad * Tool[Num].Flutes * 39.37007874015748);
+                            myS2 = String.Format("New Feed: {0:F2} ipm", CP[Num].HarmonizerSpeed * MP[Num].ChipLoad * Tool[Num].Flutes * Units.mToInches);
                         };
                         break;
                     case 2:
@@ -1005,7 +1005,7 @@ public partial class MainPage : ContentPage
                         }
                         else
                         {
-                            myS2 = String.Format("New Feed: {0:F4} ipr", MP[Num].ChipLoad * Tool[Num].Flutes * 39.37007874015748);
+                            myS2 = String.Format("New Feed: {0:F4} ipr", MP[Num].ChipLoad * Tool[Num].Flutes * Units.mToInches);
                         };
                         break;
                     case 4:
@@ -1062,7 +1062,7 @@ public partial class MainPage : ContentPage
                 }
                 else
                 {
-                    myS2 = myS2 + " at " + (MP[Num].DepthOfCut * 39.37007874015748).ToString("F3") + " in";
+                    myS2 = myS2 + " at " + (MP[Num].DepthOfCut * Units.mToInches).ToString("F3") + " in";
                 };
                 DisplayText(myS1, myS2, "Accept - 1   Reject - 2\nOr press Resel., Reset, Init.");
                 break;
@@ -1109,7 +1109,7 @@ public partial class MainPage : ContentPage
         }
         else
         {
-            double SurfaceSpeed = rpm * Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12.0;
+            double SurfaceSpeed = rpm * Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12.0;
             return SurfaceSpeed.ToString("F2") + " fpm";
         };
     } // ShowSpindleSpeed

@@ -325,7 +325,7 @@ public partial class MainPage : ContentPage
 			}
 			else
 			{
-				DepthUnits = MP[Num].MaxDepthOfCut * 39.37007874015748;
+				DepthUnits = MP[Num].MaxDepthOfCut * Units.mToInches;
 			}
 			LobingDiagramModal ld = new(
 				PgmlRuns[Num + 1], 

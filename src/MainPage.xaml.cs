@@ -188,7 +188,7 @@ namespace harmonizer_mobile
                 LbSpindleSpeed.Text = "Speed (fpm):";
                 // Diameter is converted from metres to feet (× 39.370… in/m ÷ 12). Example: 1000
                 // rpm with 0.0254 m gives 261.80 fpm.
-                TbSpindleSpeed.Text = (MP[Num].SpindleSpeed * Tool[Num].CutDiameter * Math.PI * 39.37007874015748 / 12).ToString("F2");
+                TbSpindleSpeed.Text = (MP[Num].SpindleSpeed * Tool[Num].CutDiameter * Math.PI * Units.mToInches / 12).ToString("F2");
             }
             TbRecTime.Text = HP.RecordTime.ToString("F0");
             TbThreshEst.Text = CP[Num].EstimationFactor.ToString("F0");
@@ -229,7 +229,7 @@ namespace harmonizer_mobile
             else
             {
                 LbMaxDoc.Text = "Max. Depth of cut (in)";
-                TbMaxDoc.Text = (MP[Num].MaxDepthOfCut * 39.37007874015748).ToString("F3");
+                TbMaxDoc.Text = (MP[Num].MaxDepthOfCut * Units.mToInches).ToString("F3");
             }
             string txfData = HP.TxfOverlay;
             // Only the file name is shown, and the field is left as it was when there is no
@@ -634,7 +634,7 @@ namespace harmonizer_mobile
             else
             {
                 // Depth is converted into the display unit before it is passed to the diagram.
-                maxDepthOfCut = MP[Num].MaxDepthOfCut * 39.37007874015748;//in inches
+                maxDepthOfCut = MP[Num].MaxDepthOfCut * Units.mToInches;//in inches
             }
             LobingDiagramModal lobingDiagramModal = new LobingDiagramModal(PgmlRuns[Num], MP[Num].MinSpeed, MP[Num].MaxSpeed, maxDepthOfCut, Num, PreferencesParams.MetricUnits, MP, CP);
             await Application.Current.MainPage.Navigation.PushModalAsync(lobingDiagramModal, true);
