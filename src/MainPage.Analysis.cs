@@ -1,6 +1,6 @@
 namespace harmonizer_mobile;
 
-public partial class MainPage : global::Microsoft.Maui.Controls.ContentPage
+public partial class MainPage : ContentPage
 {
     /// <summary>
     /// On Android this uses the system picker and rejects files whose extension differs exactly,
