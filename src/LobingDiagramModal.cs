@@ -135,8 +135,8 @@ public class LobingDiagramModal : ContentPage
                 // = 0 at the bottom.
                 int Rows = Run.ShadedLobes.GetLength(0);
                 int Columns = Run.ShadedLobes.GetLength(1);
-                double pixelWidth = (double)i_width / (double)Rows;
-                double pixelHeight = (double)i_height / (double)Columns;
+                double pixelWidth = (double)i_width / Rows;
+                double pixelHeight = (double)i_height / Columns;
 
                 for (x = 0; x < Rows; x++)
                     for (y = 0; y < Columns; y++)

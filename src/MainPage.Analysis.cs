@@ -69,7 +69,7 @@ public partial class MainPage : ContentPage
         var I = SP[Num].SoundDataA.Length; // Data length read from Harmoinizer.
         var FFT_Size = VerifyRawFFT();
         // Bin spacing in Hz. For example, 44100 Hz with 2^14 points gives about 2.69 Hz per bin.
-        double SampleFrequency = (double)SP[Num].SoundFreq / (double)FFT_Size;
+        double SampleFrequency = (double)SP[Num].SoundFreq / FFT_Size;
         var T = 1 / (double)(SP[Num].SoundFreq);
         double ScaleFactorA = CP[Num].ChannelScaling[0] / SP[Num].SoundScaling[0];
         double ScaleFactorB = CP[Num].ChannelScaling[1] / SP[Num].SoundScaling[1];
@@ -202,8 +202,8 @@ public partial class MainPage : ContentPage
         int i, IMin, IMax, FFT_Size;
         double Vmax = 0.0000000001;
         FFT_Size = VerifyFilteredFFTs();
-        IMin = (int)(CP[Num].ChatterMin * ((double)FFT_Size / (double)SP[Num].SoundFreq));
-        IMax = (int)(CP[Num].ChatterMax * ((double)FFT_Size / (double)SP[Num].SoundFreq));
+        IMin = (int)(CP[Num].ChatterMin * ((double)FFT_Size / SP[Num].SoundFreq));
+        IMax = (int)(CP[Num].ChatterMax * ((double)FFT_Size / SP[Num].SoundFreq));
 
         if (V == 1)
         {
@@ -476,7 +476,7 @@ public partial class MainPage : ContentPage
             {
                 if (FFT_Chatter[i] - CP[Num].ThresholdValues[j] > MaxPeakMag)
                 {
-                    PeakFrequency = (double)i * (double)(SP[Num].SoundFreq) / (double)(FFT_Size);
+                    PeakFrequency = (double)i * SP[Num].SoundFreq / FFT_Size;
                     MaxPeakMag = FFT_Chatter[i] - CP[Num].ThresholdValues[j];
                 }
 
@@ -491,14 +491,14 @@ public partial class MainPage : ContentPage
 
         //Tooth Passing Magnitude
         //Harmonizer.Tool teeth engaging per second
-        double Hertz = ((double)MP[Num].TunedSpeed / (double)(SP[Num].SoundFreq)) * (FFT_Size / 60.0);
+        double Hertz = ((double)MP[Num].TunedSpeed / SP[Num].SoundFreq) * (FFT_Size / 60.0);
         int TeethEngaged = Tool[Num].Flutes;
         // 600 Hz expressed in bins.
-        double WidthInSamples = (600.0 / (double)(SP[Num].SoundFreq)) * FFT_Size;
+        double WidthInSamples = (600.0 / SP[Num].SoundFreq) * FFT_Size;
 
         ToothPassingMagnitude = 0; ToothPassingFrequency = 0;
-        j = (int)(((Hertz * (double)(TeethEngaged)) - (WidthInSamples * 0.5)));
-        k = (int)(((Hertz * (double)(TeethEngaged)) + (WidthInSamples * 0.5)));
+        j = (int)(((Hertz * TeethEngaged) - (WidthInSamples * 0.5)));
+        k = (int)(((Hertz * TeethEngaged) + (WidthInSamples * 0.5)));
 
         if (j < 0)
         {
@@ -525,7 +525,7 @@ public partial class MainPage : ContentPage
             if (FFT_Raw[i] > ToothPassingMagnitude)
             {
                 ToothPassingMagnitude = FFT_Raw[i];
-                ToothPassingFrequency = (double)i * (double)(SP[Num].SoundFreq) / (double)(FFT_Size);
+                ToothPassingFrequency = (double)i * SP[Num].SoundFreq / FFT_Size;
             }
         }
 
@@ -535,7 +535,7 @@ public partial class MainPage : ContentPage
         {
             if (CP[Num].RegulationStrategy == 0)
             {
-                i = (int)(MarkerFrequency * FFT_Size / (double)SP[Num].SoundFreq + 0.5);
+                i = (int)(MarkerFrequency * FFT_Size / SP[Num].SoundFreq + 0.5);
                 if (i < 0 || i > FFT_Size * 0.5 - 1)
                 {
                     MarkerMagnitude = 0;
@@ -599,8 +599,8 @@ public partial class MainPage : ContentPage
             Max = 0;
             for (int counter = k; counter < l; counter++)
             {
-                Freq = (counter) * (double)(SP[Num].SoundFreq) / (double)(FFT_Size);
-                if (Freq > (double)(CP[Num].ChatterMin) && Freq < (double)(CP[Num].ChatterMax))
+                Freq = (counter) * (double)(SP[Num].SoundFreq) / FFT_Size;
+                if (Freq > CP[Num].ChatterMin && Freq < CP[Num].ChatterMax)
                 {
                     Est = Est + Temp[counter];
                     if (Temp[counter] > Max)
@@ -659,8 +659,8 @@ public partial class MainPage : ContentPage
             Peak1 = 0;
             Peak2 = 0;
             indexMax = 0;
-            A = (int)((ScanFreq - Width2 * 0.5) / (double)(SP[Num].SoundFreq) * (FFT_Size));
-            B = (int)((ScanFreq + Width2 * 0.5) / (double)(SP[Num].SoundFreq) * (FFT_Size));
+            A = (int)((ScanFreq - Width2 * 0.5) / SP[Num].SoundFreq * (FFT_Size));
+            B = (int)((ScanFreq + Width2 * 0.5) / SP[Num].SoundFreq * (FFT_Size));
 
             if (A < 0)
             {
@@ -704,8 +704,8 @@ public partial class MainPage : ContentPage
             ScanFreq = (round0 / 60.0) * Tool[Num].Flutes;
             P1 = 0; P2 = 0;
             indexMax = 0;
-            A = (int)((ScanFreq - Width2 * 0.5) / (double)(SP[Num].SoundFreq) * (FFT_Size));
-            B = (int)((ScanFreq + Width2 * 0.5) / (double)(SP[Num].SoundFreq) * (FFT_Size));
+            A = (int)((ScanFreq - Width2 * 0.5) / SP[Num].SoundFreq * (FFT_Size));
+            B = (int)((ScanFreq + Width2 * 0.5) / SP[Num].SoundFreq * (FFT_Size));
 
             //Sanity Check
             if (A < 0)
@@ -747,7 +747,7 @@ public partial class MainPage : ContentPage
 
             if (indexMax > 0 && indexMax < (FFT_Size * 0.5 - 1))
             {
-                P1 = (double)SP[Num].SoundFreq / (FFT_Size * (double)(Tool[Num].Flutes)) * 60.0 * (double)((indexMax * FFT_Raw[indexMax]
+                P1 = SP[Num].SoundFreq / (FFT_Size * (double)(Tool[Num].Flutes)) * 60.0 * (double)((indexMax * FFT_Raw[indexMax]
                     + (indexMax - 1) * FFT_Raw[(indexMax - 1)] + (indexMax + 1) * FFT_Raw[(indexMax + 1)]) /
                     (FFT_Raw[indexMax] + FFT_Raw[(indexMax - 1)] + FFT_Raw[(indexMax + 1)]));
             }
@@ -770,7 +770,7 @@ public partial class MainPage : ContentPage
                 IndexP1 = (int)P1;
             }
 
-            PLow = (double)SP[Num].SoundFreq / (double)(FFT_Size);
+            PLow = (double)SP[Num].SoundFreq / FFT_Size;
             double TestV = IndexP1;
             int Multiplier = 1;
 
@@ -1071,7 +1071,7 @@ public partial class MainPage : ContentPage
     public double BarThreshold(int Index, int Length)
     {
         int N = CP[Num].ThresholdValues.Length;
-        int j = (int)(Index * (double)(N) * ((double)SP[Num].SoundFreq / (double)(CP[Num].ChatterMax)) / Length);
+        int j = (int)(Index * (double)(N) * ((double)SP[Num].SoundFreq / CP[Num].ChatterMax) / Length);
         if (j < 0)
         {
             j = 0;
@@ -1115,13 +1115,13 @@ public partial class MainPage : ContentPage
         {
             // Converts a tooth-passing frequency in Hz to spindle RPM. For example, 400 Hz with 4
             // flutes gives 400*60/4 = 6000 RPM.
-            Speed = Freq[i] * 60 / (double)(Flutes);
+            Speed = Freq[i] * 60 / Flutes;
             for (j = 0; j <= MaxLobe; j++)
             {
                 if (j == 0)
                 {
                     k = (int)((Speed) * 3);
-                    m = (int)(MaxRPM);
+                    m = MaxRPM;
                 }
                 else
                 {
@@ -1149,7 +1149,7 @@ public partial class MainPage : ContentPage
         // adds the remaining 1s as its vote.
         for (i = 0; i < ResFreq.Length; i++)
         {
-            Speed = ResFreq[i] * 60 / (double)(Flutes);
+            Speed = ResFreq[i] * 60 / Flutes;
             for (int counter = 0; counter <= MaxRPM; counter++)
             {
                 Spindle[counter] = 1;

@@ -952,7 +952,7 @@ namespace harmonizer_mobile
                         case 2: Threshold = (int)(Math.Pow(2, CP[Num].FFTSize) / 4); break;
                         case 3: Threshold = (int)(Math.Pow(2, CP[Num].FFTSize) / 2); break;
                         case 4: Threshold = (int)(Math.Pow(2, CP[Num].FFTSize)); break;
-                        default: Threshold = (int)(1); break;
+                        default: Threshold = 1; break;
                     }
                     AnalyzeIndex = AnalyzeIndex + Threshold;
                 }
@@ -1001,7 +1001,7 @@ namespace harmonizer_mobile
                             case 2: Threshold = (int)(Math.Pow(2, CP[Num].FFTSize) / 4); break;
                             case 3: Threshold = (int)(Math.Pow(2, CP[Num].FFTSize) / 2); break;
                             case 4: Threshold = (int)(Math.Pow(2, CP[Num].FFTSize)); break;
-                            default: Threshold = (int)(1); break;
+                            default: Threshold = 1; break;
                         }
                         AnalyzeIndex = AnalyzeIndex + Threshold;
                     }
