@@ -117,7 +117,7 @@ public class LobingDiagramModal : ContentPage
 
         public void Draw(Microsoft.Maui.Graphics.ICanvas canvas, Microsoft.Maui.Graphics.RectF dirtyRect)
         {
-            double tmpr, tmpw;
+            double gridRowHeight, gridColumnWidth;
             int i;
             int offsetX = 40, offsetY = 20;
             // Plot area in canvas units; the labels use the 40 units on the left and the 20 units
@@ -170,14 +170,14 @@ public class LobingDiagramModal : ContentPage
             canvas.StrokeColor = Microsoft.Maui.Graphics.Colors.LightGray;
 
             // Draw Grid
-            tmpw = i_width / 4;
+            gridColumnWidth = i_width / 4;
             // Integer division truncates, so with i_height 259 the lines are spaced 64 units apart
             // rather than 64.75.
-            tmpr = i_height / 4;
+            gridRowHeight = i_height / 4;
             for (i = 1; i < 4; i++)
             {
-                canvas.DrawLine(offsetX, (int)(tmpr * i), dirtyRect.Width, (int)(tmpr * i));
-                canvas.DrawLine(offsetX + (int)(tmpw * i), 0.0f, (int)(offsetX + (tmpw * i)), i_height);
+                canvas.DrawLine(offsetX, (int)(gridRowHeight * i), dirtyRect.Width, (int)(gridRowHeight * i));
+                canvas.DrawLine(offsetX + (int)(gridColumnWidth * i), 0.0f, (int)(offsetX + (gridColumnWidth * i)), i_height);
             }
 
             for (i = 0; i <= RunNumber; i++)

@@ -66,11 +66,9 @@ public partial class MainPage : ContentPage
         }
         // Unit multiplier is an exponent. For example, UnitMultiplier 3 scales by 10^-3.
         double Dscale = Math.Pow(10, -PreferencesParams.UnitMultiplier);
-        var I = SP[Num].SoundDataA.Length; // Data length read from Harmoinizer.
         var FFT_Size = VerifyRawFFT();
         // Bin spacing in Hz. For example, 44100 Hz with 2^14 points gives about 2.69 Hz per bin.
         double SampleFrequency = (double)SP[Num].SoundFreq / FFT_Size;
-        var T = 1 / (double)(SP[Num].SoundFreq);
         double ScaleFactorA = CP[Num].ChannelScaling[0] / SP[Num].SoundScaling[0];
         double ScaleFactorB = CP[Num].ChannelScaling[1] / SP[Num].SoundScaling[1];
         ScaleFactorA = ScaleFactorA * Dscale;
@@ -242,7 +240,6 @@ public partial class MainPage : ContentPage
             else
             {
                 Vmax = Math.Max(HP.Graph1Max, HP.Graph1Min);
-                var Vmin = Math.Min(HP.Graph1Max, HP.Graph1Min);
             }
         }
     }
@@ -456,7 +453,7 @@ public partial class MainPage : ContentPage
     /// </summary>
     private void GetPeak()
     {
-        int i, j, k, l;
+        int i, j, k;
         double PeakFrequency = 0, MaxPeakMag = -1000000;
         // Finding Chatter and tooth passing frequencies for Graph 1
 
@@ -639,22 +636,22 @@ public partial class MainPage : ContentPage
 
         int counter;
         double ScanFreq, Width2;
-        int A = 0, B = 0, C = 0;
+        int A = 0, B = 0;
         double Peak1, Peak2;
         double P1, P2, PLow;
         int IndexP1, indexMax;
 
         int FFT_Size = VerifyRawFFT();
-        int round0 = MP[Num].SpindleSpeed;
+        int TunedRpm = MP[Num].SpindleSpeed;
         // For example, 10000 RPM with width 4 gives limits of 9800 to 10200 RPM, computed once
         // from the nominal speed.
-        int HiLimit = round0 + (int)(round0 * CP[Num].SpindleFilterWidth * 0.005);
-        int Loimit = round0 - (int)(round0 * CP[Num].SpindleFilterWidth * 0.005);
+        int HiLimit = TunedRpm + (int)(TunedRpm * CP[Num].SpindleFilterWidth * 0.005);
+        int LoLimit = TunedRpm - (int)(TunedRpm * CP[Num].SpindleFilterWidth * 0.005);
 
-        for (int ptest = 0; ptest < 5; ptest++)
+        for (int Pass = 0; Pass < 5; Pass++)
         {
-            ScanFreq = (round0 / 60.0);
-            Width2 = CP[Num].SpindleFilterWidth * round0 * .01 / 60;//convert from percent to Hz
+            ScanFreq = (TunedRpm / 60.0);
+            Width2 = CP[Num].SpindleFilterWidth * TunedRpm * .01 / 60;//convert from percent to Hz
 
             Peak1 = 0;
             Peak2 = 0;
@@ -701,7 +698,7 @@ public partial class MainPage : ContentPage
                     / (FFT_Raw[indexMax] + FFT_Raw[indexMax - 1] + FFT_Raw[indexMax + 1]));
             }
 
-            ScanFreq = (round0 / 60.0) * Tool[Num].Flutes;
+            ScanFreq = (TunedRpm / 60.0) * Tool[Num].Flutes;
             P1 = 0; P2 = 0;
             indexMax = 0;
             A = (int)((ScanFreq - Width2 * 0.5) / SP[Num].SoundFreq * (FFT_Size));
@@ -761,7 +758,7 @@ public partial class MainPage : ContentPage
             // Prefers the spindle-frequency estimate only when the speed is at least ChatterMin*60
             // RPM and that peak is more than twice the tooth-passing peak. Otherwise it uses the
             // tooth-pass estimate.
-            if (round0 >= CP[Num].ChatterMin * 60 && Peak2 > 2 * P2)
+            if (TunedRpm >= CP[Num].ChatterMin * 60 && Peak2 > 2 * P2)
             {
                 IndexP1 = (int)Peak1;
             }
@@ -776,20 +773,20 @@ public partial class MainPage : ContentPage
 
             if (Multiplier > 0)
             {
-                round0 = (int)(TestV / Multiplier);
+                TunedRpm = (int)(TestV / Multiplier);
             }
         }
-        if (round0 > HiLimit)
+        if (TunedRpm > HiLimit)
         {
-            round0 = HiLimit;
+            TunedRpm = HiLimit;
         }
 
-        if (round0 < Loimit)
+        if (TunedRpm < LoLimit)
         {
-            round0 = Loimit;
+            TunedRpm = LoLimit;
         }
 
-        MP[Num].TunedSpeed = round0;
+        MP[Num].TunedSpeed = TunedRpm;
     }
     /// <summary>
     /// Shifts the ten-entry chatter and resonance histories left, appends the newest checks at
@@ -826,7 +823,7 @@ public partial class MainPage : ContentPage
         FFT_Size = VerifyFilteredFFTs();
         HalfFFTSize = FFT_Size / 2;
         PeakPercentage = 0;
-        double T, T2 = 0;
+        double T2 = 0;
         var TempSize = (double)(CP[Num].ThresholdValues.Length);
         for (Counter2 = 0; Counter2 < (int)TempSize; Counter2++)
         {

@@ -19,8 +19,8 @@ public partial class MainPage : ContentPage
 
 		try
 		{
-			int ursi = 400;
-			double xsc = GridGraph.Width / ursi;
+			int PointCount = 400;
+			double xsc = GridGraph.Width / PointCount;
 			double ysc = GridGraph.Height;
 
 			p = new PointCollection();
@@ -31,11 +31,11 @@ public partial class MainPage : ContentPage
 			// Starting the peak at 100 keeps quiet input from being blown up to full height and
 			// avoids dividing by zero.
 			double M = 100;
-			for (j = 0; j < ursi; j++)
+			for (j = 0; j < PointCount; j++)
 			{
 				// Each of the 400 points steps 10 samples, so the trace covers the 4000 samples
 				// ending just before sample i.
-				jj = i - (ursi * 10) + (j * 10);
+				jj = i - (PointCount * 10) + (j * 10);
 				if (jj >= 0 && jj < SP[Num].SoundDataA.Length)
 				{
 					if (Math.Abs(SP[Num].SoundDataA[jj]) > M)
@@ -45,9 +45,9 @@ public partial class MainPage : ContentPage
 				}
 			}
 
-			for (j = 0; j < ursi; j++)
+			for (j = 0; j < PointCount; j++)
 			{
-				jj = i - (ursi * 10) + (j * 10);
+				jj = i - (PointCount * 10) + (j * 10);
 				if (jj < 0)
 				{
 					jj = 0;
@@ -85,9 +85,9 @@ public partial class MainPage : ContentPage
 	public void DrawFFTScreen(int ShowIndicator)
 	{
 		int j, jj;
-		int ursi = 400;
+		int PointCount = 400;
 
-		double xsc = GridGraph.Width / ursi;
+		double xsc = GridGraph.Width / PointCount;
 		double ysc = GridGraph.Height;
 
 		PointCollection p = new PointCollection();
@@ -110,14 +110,14 @@ public partial class MainPage : ContentPage
 		// Array initialization check
 		if (FFT_Chatter != null && FFT_Chatter.Length == IFFTsize / 2 && i2 - i1 > 1)
 		{
-			double[] vals = new double[ursi];
+			double[] vals = new double[PointCount];
 
 			M = 0;
 			for (j = i1; j < i2; j++)
 			{
 				// Several bins can fall on one point; keeping the largest means narrow peaks stay
 				// visible.
-				jj = (int)(ursi * (double)(j - i1) / (i2 - i1));
+				jj = (int)(PointCount * (double)(j - i1) / (i2 - i1));
 
 				// Safety check for jj
 				if (jj < 0) jj = 0;
@@ -143,7 +143,7 @@ public partial class MainPage : ContentPage
 				}
 			}
 
-			for (j = 0; j < ursi; j++)
+			for (j = 0; j < PointCount; j++)
 			{
 				p.Add(new Microsoft.Maui.Graphics.Point(j * xsc, ysc - ysc * vals[j] / M));
 			}
@@ -246,9 +246,9 @@ public partial class MainPage : ContentPage
 	public void DrawFFTScreen2(int ShowIndicator)
 	{
 		int j, jj;
-		int ursi = 400;
+		int PointCount = 400;
 
-		double xsc = GridGraph.Width / ursi;
+		double xsc = GridGraph.Width / PointCount;
 		double ysc = GridGraph.Height;
 
 		PointCollection p = new PointCollection();
@@ -271,12 +271,12 @@ public partial class MainPage : ContentPage
 		// Array initialization check
 		if (FFT_Raw != null && FFT_Raw.Length == IFFTsize && i2 - i1 > 1)
 		{
-			double[] vals = new double[ursi];
+			double[] vals = new double[PointCount];
 
 			M = 0;
 			for (j = i1; j < i2; j++)
 			{
-				jj = (int)(ursi * (double)(j - i1) / (i2 - i1));
+				jj = (int)(PointCount * (double)(j - i1) / (i2 - i1));
 
 				if (FFT_Raw[j] > vals[jj])
 				{
@@ -298,7 +298,7 @@ public partial class MainPage : ContentPage
 				}
 			}
 
-			for (j = 0; j < ursi; j++)
+			for (j = 0; j < PointCount; j++)
 			{
 				p.Add(new Microsoft.Maui.Graphics.Point(j * xsc, ysc - ysc * vals[j] / M));
 			}

@@ -961,7 +961,7 @@ public partial class MainPage : ContentPage
 		return MP;
 	}
 
-	private async Task<PgmlRunClass[]> CalculateLobinDiagram()
+	private async Task<PgmlRunClass[]> CalculateLobingDiagram()
 	{
 		return await Task.Run(() =>
 		{

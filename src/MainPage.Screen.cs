@@ -491,7 +491,7 @@ public partial class MainPage : ContentPage
         // Use this to update text on the 3 line screen
         int i;
         int ct;
-        string myS1 = "", myS2 = "", myS3 = "";
+        string myS1 = "", myS2 = "";
         var HarmonizerVersion = AppInfo.Current.VersionString;
         // On iOS the build number is added to the version text shown on the startup screen.
         if (DeviceInfo.Platform == DevicePlatform.iOS)
