@@ -506,7 +506,7 @@ public partial class MainPage : ContentPage
             case States.Parameters:
                 switch (Parameter)
                 {
-                    case (int)Parameters.SpindleSpeed:
+                    case (int)Parameters.MaxSpindleSpeed:
                         if (PreferencesParams.SurfaceSpeed == 0)
                         {
                             myS1 = "Max. Spindle Speed (rpm):";
@@ -521,7 +521,7 @@ public partial class MainPage : ContentPage
                         };
                         myS2 = "";
                         break;
-                    case (int)Parameters.SpindleSpeed2:
+                    case (int)Parameters.CurrentSpindleSpeed:
                         if (PreferencesParams.SurfaceSpeed == 0)
                         {
                             myS1 = "Current Spindle Speed (rpm):";
@@ -586,7 +586,7 @@ public partial class MainPage : ContentPage
                         };
                         myS2 = "";
                         break;
-                    case (int)Parameters.Diametor:
+                    case (int)Parameters.Diameter:
                         if (PreferencesParams.MetricUnits == 1)
                         {
                             myS1 = "Tool Diameter (mm):";
@@ -629,11 +629,11 @@ public partial class MainPage : ContentPage
                         myS1 = "Reselect new: (1=Max Speed,";
                         myS2 = "2=Thresh, 3=Strat, 4=Cur Spd, 5=Recording)";
                         break;
-                    case (int)Parameters.Recap2:
+                    case (int)Parameters.RecapMaxSpeed:
                         myS1 = "Max. Spindle Speed (rpm):";
                         myS2 = "";
                         break;
-                    case (int)Parameters.Recap3:
+                    case (int)Parameters.RecapSpindleSpeed:
                         if (PreferencesParams.SurfaceSpeed == 0)
                         {
                             myS1 = "Current Spindle Speed (rpm):";
@@ -651,11 +651,11 @@ public partial class MainPage : ContentPage
                         };
                         myS2 = "";
                         break;
-                    case (int)Parameters.Recap4:
+                    case (int)Parameters.RecapStrategy:
                         myS1 = "Regulation Strategy:";
                         myS2 = "(0=Simple, 1=Advanced, 2=PGML)";
                         break;
-                    case (int)Parameters.Recap5:
+                    case (int)Parameters.RecapThresholdMethod:
                         myS1 = "Threshold Method: (0=No Change,";
                         if (CP[Num].DynamicThreshold == 2)
                         {
@@ -666,15 +666,15 @@ public partial class MainPage : ContentPage
                             myS2 = "1=Fixed, 2=Cutting)";
                         };
                         break;
-                    case (int)Parameters.Recap6:
+                    case (int)Parameters.RecapChatterThreshold:
                         myS1 = "Chatter Threshold:";
                         myS2 = "";
                         break;
-                    case (int)Parameters.Recap7:  // Enter New Estimation Factor 
+                    case (int)Parameters.RecapEstimationFactor:  // Enter New Estimation Factor 
                         myS1 = "Threshold Estimation Factor:";
                         myS2 = "";
                         break;
-                    case (int)Parameters.Parameter11:  // Enter New AE
+                    case (int)Parameters.WidthOfCut:  // Enter New AE
                         if (PreferencesParams.MetricUnits == 1)
                         {
                             myS1 = "Enter Ae(mm):";
@@ -685,11 +685,11 @@ public partial class MainPage : ContentPage
                         };
                         myS2 = "";
                         break;
-                    case (int)Parameters.Parameter12:
+                    case (int)Parameters.SuggestedSpeed:
                         myS1 = "Suggested Speed(rpm):";
                         myS2 = "";
                         break;
-                    case (int)Parameters.Parameter13:
+                    case (int)Parameters.SuggestedDepth:
                         if (PreferencesParams.MetricUnits == 1)
                         {
                             myS1 = "Suggested Ap(mm):";

@@ -19,25 +19,25 @@ namespace harmonizer_mobile
     {
         public enum Parameters
         {
-            SpindleSpeed = 1,
-            SpindleSpeed2 = 2,
+            MaxSpindleSpeed = 1,
+            CurrentSpindleSpeed = 2,
             Cutters = 3,
             Feedrate = 4,
-            Diametor = 5,
+            Diameter = 5,
             Material = 6,
             RecordLength = 7,
             ThresholdMethod = 8,
             ChatterThreshold = 9,
             Recap = 27,
-            Recap2 = 28,
-            Recap3 = 29,
-            Recap4 = 30,
-            Recap5 = 31,
-            Recap6 = 32,
-            Recap7 = 33,
-            Parameter11 = 34,
-            Parameter12 = 35,
-            Parameter13 = 36
+            RecapMaxSpeed = 28,
+            RecapSpindleSpeed = 29,
+            RecapStrategy = 30,
+            RecapThresholdMethod = 31,
+            RecapChatterThreshold = 32,
+            RecapEstimationFactor = 33,
+            WidthOfCut = 34,
+            SuggestedSpeed = 35,
+            SuggestedDepth = 36
         };
 
         // Runs of one series; run Num is the current one.
@@ -385,7 +385,7 @@ namespace harmonizer_mobile
 
         private void SendButtonClickHandler(object sender, EventArgs e)
         {
-            SendEmail();
+            ChooseFileToSend();
             ScreenUpdate(0, 0);
             return;
         }
@@ -665,10 +665,10 @@ namespace harmonizer_mobile
         }
 
         /// <summary>
-        /// SendEmail sends nothing itself. It only chooses a file and stores its paths in
+        /// ChooseFileToSend sends nothing itself. It only chooses a file and stores its paths in
         /// SendFileFull and SendFileShort. The timer callback then performs the FTP upload.
         /// </summary>
-        public async void SendEmail()
+        public async void ChooseFileToSend()
         {
             string fileFullPath = "";
             string fileShortPath = "";
@@ -789,7 +789,7 @@ namespace harmonizer_mobile
             await DisplayAlert("File Sent Successfully:", fileShortPath, "OK");
         }
 
-        public async void SendEmail2()
+        public async void SendViaFtpWebRequest()
         {
             string fileFullPath = SendFileFull;
             string fileShortPath = SendFileShort;
