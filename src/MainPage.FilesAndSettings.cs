@@ -78,14 +78,12 @@ namespace harmonizer_mobile
             RecordingHasWrapped = 0;
             RecordingBlockToSave = 0;
 
-            string TestString = "";
-
-            TestString = recordingService.RecordingStart(HP, SP[Num]);
+            string Reply = recordingService.RecordingStart(HP, SP[Num]);
 
             // Any reply other than the exact text "Started" is shown to the user. The flags set
             // above are left as they are.
-            if (TestString != "Started")
-                await DisplayAlert("Record: " + TestString, "Make sure Harmonizer is authorized to use your microphone.", "OK");
+            if (Reply != "Started")
+                await DisplayAlert("Record: " + Reply, "Make sure Harmonizer is authorized to use your microphone.", "OK");
 
             ScreenUpdate(0, 0);
         }
