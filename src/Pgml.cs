@@ -44,7 +44,7 @@ namespace harmonizer_mobile
             if (MyType == "String")
             {
                 if (Data.Length < 1) MyObj.GetType().GetField(VarName).SetValue(MyObj, "");
-                else MyObj.GetType().GetField(VarName).SetValue(MyObj, (object)Data);
+                else MyObj.GetType().GetField(VarName).SetValue(MyObj, Data);
             }
 
             // An empty value leaves numeric fields unchanged, while an empty string field is set

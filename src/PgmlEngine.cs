@@ -252,11 +252,11 @@ namespace harmonizer_mobile
         /// map and the proposed tests use. With 5000..18000 rpm over 200 steps, each step is 65
         /// rpm.
         /// </summary>
-        public double RpmFromIndex(int i) { return Settings.RpmMin + (Settings.RpmMax - Settings.RpmMin) * ((double)i / (double)Settings.RpmSteps); }
+        public double RpmFromIndex(int i) { return Settings.RpmMin + (Settings.RpmMax - Settings.RpmMin) * ((double)i / Settings.RpmSteps); }
         /// <summary>
         /// Same mapping for depth. With 0..0.01 over 100 steps, each step is 0.0001.
         /// </summary>
-        public double DepthFromIndex(int i) { return Settings.ApMin + (Settings.ApMax - Settings.ApMin) * ((double)i / (double)Settings.ApSteps); }
+        public double DepthFromIndex(int i) { return Settings.ApMin + (Settings.ApMax - Settings.ApMin) * ((double)i / Settings.ApSteps); }
 
         /// <summary>
         /// Draws SampleCount prior samples, each with weight 1, computes a lobe for each, and then
@@ -578,7 +578,7 @@ namespace harmonizer_mobile
 
             // The ratio of distinct kept points to total picks. UsedIndices gains
             // NSamplesPerThreadIteration entries per round.
-            acceptanceRate = (double)rSamples.Count / (double)UsedIndices.Count;
+            acceptanceRate = (double)rSamples.Count / UsedIndices.Count;
 
             if (Terminate == true) return -1;
             else return 0;
@@ -966,7 +966,7 @@ namespace harmonizer_mobile
                     freqprev = nn;
                     // Lobe speed for this frequency and lobe number k, in rpm, derived from the
                     // phase term and the flute count.
-                    nn = (double)(60 * Freq[j]) / (((double)(k) + PhAng[j] / (Math.PI * 2)) * Tool.Flutes);
+                    nn = (double)(60 * Freq[j]) / ((k + PhAng[j] / (Math.PI * 2)) * Tool.Flutes);
                     if (nn > AxDepLim[j])
                     {
                         trans = 1;
@@ -974,7 +974,7 @@ namespace harmonizer_mobile
                         Arg = (Math.PI * Tool.CutDiameter * nn) / (60 * Freq[j]);
                         if (Arg < PDChip)
                         {
-                            Lim1 = (double)(double.MaxValue);
+                            Lim1 = double.MaxValue;
                         }
                         else
                         {

@@ -49,7 +49,7 @@ namespace harmonizer_mobile
 
                 for (i = SectionStart + StartPoint + SamplesDuration; i < SectionEnd; i++)
                 {
-                    Data[i] = (double)0;
+                    Data[i] = 0;
                 }
             }
 
@@ -964,7 +964,7 @@ namespace harmonizer_mobile
 
                 for (i = 0; i < AverPoints; i++) // initialize average array to zero
                 {
-                    Average[i] = (double)0;
+                    Average[i] = 0;
                 }
 
                 for (j = 1; j <= runavg; j++) // average for runavg runout periods
@@ -976,13 +976,13 @@ namespace harmonizer_mobile
                             // The average is taken over one period resampled to AverPoints points,
                             // using linear interpolation between neighbouring samples. Reading
                             // index xi+1 requires runavg whole periods to fit inside Data.
-                            xi = (int)Math.Floor((double)b1 + Period * (j - 1) + (double)i * Period / (double)AverPoints);
-                            poin = (double)b1 + Period * (j - 1) + (double)i * Period / (double)AverPoints - xi;
+                            xi = (int)Math.Floor(b1 + Period * (j - 1) + i * Period / AverPoints);
+                            poin = b1 + Period * (j - 1) + i * Period / AverPoints - xi;
                         }
                         else
                         {
-                            xi = (int)Math.Floor((double)b2 - Period * j + (double)i * Period / (double)AverPoints);
-                            poin = (double)b2 - Period * j + (double)i * Period / (double)AverPoints - xi;
+                            xi = (int)Math.Floor(b2 - Period * j + i * Period / AverPoints);
+                            poin = b2 - Period * j + i * Period / AverPoints - xi;
                         }
                         Average[i] += Data[(int)xi] * (1 - poin) + Data[(int)xi + 1] * poin;
                     }
@@ -990,7 +990,7 @@ namespace harmonizer_mobile
 
                 for (i = 0; i < AverPoints; i++)
                 {
-                    Average[i] = Average[i] / ((double)runavg);
+                    Average[i] = Average[i] / runavg;
                 }
 
                 for (i = 0; i < sl; i++) // subtract average from Data
@@ -1242,9 +1242,9 @@ namespace harmonizer_mobile
             // nn is log2 of the length, rounded. For example 1024 gives 10, and 2^10 == 1024
             // passes, while 1000 gives 10 and fails. A length that is not a power of two returns
             // without changing the data.
-            nn = (int)(Math.Log((double)FFTLength) / Math.Log(2.0) + 0.5);
+            nn = (int)(Math.Log(FFTLength) / Math.Log(2.0) + 0.5);
 
-            if (Math.Pow(2.0, (double)nn) != FFTLength)
+            if (Math.Pow(2.0, nn) != FFTLength)
             {
                 return;
             }
@@ -1262,7 +1262,7 @@ namespace harmonizer_mobile
                 case 1:     //  USE_HAMMING:
                     for (i = 0; i < FFTLength; i++)
                     {
-                        theta = 2.0 * Math.PI * ((double)i / (double)FFTLength);
+                        theta = 2.0 * Math.PI * ((double)i / FFTLength);
                         DataArray[i] = DataArray[i] * (0.54 - 0.46 * (double)Math.Cos(theta));
                     }
                     WindowCorrection = 1.0 / 0.54;
@@ -1270,7 +1270,7 @@ namespace harmonizer_mobile
                 case 2:     // USE_HANN:
                     for (i = 0; i < FFTLength; i++)
                     {
-                        theta = 2.0 * Math.PI * ((double)i / (double)FFTLength);
+                        theta = 2.0 * Math.PI * ((double)i / FFTLength);
                         DataArray[i] = DataArray[i] * (0.5 - 0.5 * (double)Math.Cos(theta));
                     }
                     WindowCorrection = 2;
@@ -1286,7 +1286,7 @@ namespace harmonizer_mobile
                 case 4:     //  USE_NUTTALL:
                     for (i = 0; i < FFTLength; i++)
                     {
-                        theta = 2.0 * Math.PI * ((double)i / (double)FFTLength);
+                        theta = 2.0 * Math.PI * ((double)i / FFTLength);
                         DataArray[i] = DataArray[i] * (0.2810639 - 0.5208972 * (double)Math.Cos(theta) + 0.1980399 * (double)Math.Cos(2.0 * theta));
                     }
                     WindowCorrection = 1.0 / 0.2810639;
@@ -1385,9 +1385,9 @@ namespace harmonizer_mobile
 
             n = DataArray.Length;
 
-            nn = (int)(Math.Log((double)n) / Math.Log(2.0) + 0.5);
+            nn = (int)(Math.Log(n) / Math.Log(2.0) + 0.5);
 
-            if (Math.Pow(2.0, (double)(nn)) != n)
+            if (Math.Pow(2.0, nn) != n)
             {
                 return;
             }
