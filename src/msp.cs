@@ -155,7 +155,7 @@ namespace harmonizer_mobile
             p = Math.Pow((1 + Math.Sqrt(1 + ep * ep)) / ep, (double)1 / ord);
             r = (p - 1 / p) / 2;
 
-            double ww, dd, ct, b, a, dp, dm;
+            double ww, ct, b, a, dp, dm;
             double x;
 
             // p - 1/p and p + 1/p scale the Butterworth circle into the Chebyshev ellipse: r is
@@ -716,7 +716,7 @@ namespace harmonizer_mobile
         /// A streaming cascade that filters Output in place from StartPoint, carrying the history
         /// between calls in States. States must hold at least two samples after StartPoint.
         /// </summary>
-        public static void IIR_FilterContinue2(int StartPoint, double[] Output, double SampFreq, IIR_FilterParams[] Filters, int[] FilterEnabled, ref double[,] States)
+        public static void IIR_FilterContinueInPlace(int StartPoint, double[] Output, double SampFreq, IIR_FilterParams[] Filters, int[] FilterEnabled, ref double[,] States)
         {
             int i, j, k, n, Sections, Length;
             Length = 5000;
@@ -919,7 +919,7 @@ namespace harmonizer_mobile
             // The period is measured in samples and can be fractional.
             double Period = SampFreq / RunoutFreq;
             double[] Average;
-            double poin;
+            double fraction;
             double fr;
             double xi = 0;
 
@@ -977,14 +977,14 @@ namespace harmonizer_mobile
                             // using linear interpolation between neighbouring samples. Reading
                             // index xi+1 requires runavg whole periods to fit inside Data.
                             xi = (int)Math.Floor(b1 + Period * (j - 1) + i * Period / AverPoints);
-                            poin = b1 + Period * (j - 1) + i * Period / AverPoints - xi;
+                            fraction = b1 + Period * (j - 1) + i * Period / AverPoints - xi;
                         }
                         else
                         {
                             xi = (int)Math.Floor(b2 - Period * j + i * Period / AverPoints);
-                            poin = b2 - Period * j + i * Period / AverPoints - xi;
+                            fraction = b2 - Period * j + i * Period / AverPoints - xi;
                         }
-                        Average[i] += Data[(int)xi] * (1 - poin) + Data[(int)xi + 1] * poin;
+                        Average[i] += Data[(int)xi] * (1 - fraction) + Data[(int)xi + 1] * fraction;
                     }
                 }
 
@@ -998,8 +998,8 @@ namespace harmonizer_mobile
                     // Maps a slice sample onto the phase of the averaged period, then interpolates
                     // linearly, wrapping around modulo AverPoints.
                     xi = (int)Math.Floor((double)(i + fr) * AverPoints / Period);
-                    poin = ((double)(i + fr) * AverPoints / Period) - xi;
-                    Data[i + b1] = Data[i + b1] - Average[(int)(((double)(i + fr) * AverPoints / Period) % AverPoints)] * (1 - poin) - Average[(int)((xi + 1) % AverPoints)] * poin;
+                    fraction = ((double)(i + fr) * AverPoints / Period) - xi;
+                    Data[i + b1] = Data[i + b1] - Average[(int)(((double)(i + fr) * AverPoints / Period) % AverPoints)] * (1 - fraction) - Average[(int)((xi + 1) % AverPoints)] * fraction;
                 }
 
                 if (Section == 0)
