@@ -37,15 +37,15 @@ namespace harmonizer_mobile
             // With no samples there is nothing to average, so the map is cleared instead of built
             // with zero rows.
             if (Run.Samples.Count == 0) { Run.ShadedLobes = null; return; }
-            int e = Run.Samples[0].StabMap.Length;
-            int y = Settings.ApSteps;
-            Run.ShadedLobes = new double[e, y];
+            int SpeedCount = Run.Samples[0].StabMap.Length;
+            int DepthCount = Settings.ApSteps;
+            Run.ShadedLobes = new double[SpeedCount, DepthCount];
 
             for (k = 0; k < Run.Samples.Count; k++)
             {
-                for (i = 0; i < e; i++)
+                for (i = 0; i < SpeedCount; i++)
                 {
-                    for (j = 0; j < y; j++)
+                    for (j = 0; j < DepthCount; j++)
                     {
                         if (Run.Samples[k].StabMap[i] <= j)
                         {
@@ -55,9 +55,9 @@ namespace harmonizer_mobile
                 }
                 Sum += Run.Samples[k].Weight;
             }
-            for (i = 0; i < e; i++)
+            for (i = 0; i < SpeedCount; i++)
             {
-                for (j = 0; j < y; j++)
+                for (j = 0; j < DepthCount; j++)
                 {
                     Run.ShadedLobes[i, j] = 1 - Run.ShadedLobes[i, j] / Sum;
                 }
@@ -277,7 +277,7 @@ namespace harmonizer_mobile
                 // density is positive and the log is finite.
                 s.PriorProb = Math.Log(PriorDist.PDF(s.Values));
                 s.Weight = 1;
-                s.AcceptProb = s.PriorProb; ;
+                s.AcceptProb = s.PriorProb;
                 s.StableProbs = null;
                 s.ChatterFreqProbs = null;
                 // The lobe is computed now, so MapProbabilityFormula can later skip it, since it
@@ -318,7 +318,7 @@ namespace harmonizer_mobile
             }
 
             int i;
-            List<PgmlSampleClass> rtmp = new List<PgmlSampleClass>();
+            List<PgmlSampleClass> Rescored = new List<PgmlSampleClass>();
 
             List<PgmlRunClass> RunsNow = new List<PgmlRunClass>();
             // Only the newest run is scored. The incoming samples already reflect earlier runs
@@ -328,43 +328,43 @@ namespace harmonizer_mobile
             // Populate prior samples, with updated (current run) probabilities
             for (i = 0; i < Runs[Run].Samples.Count; i++)
             {
-                rtmp.Add(new PgmlSampleClass(Runs[Run].Samples[i].Values));
-                rtmp[i].Copy(Runs[Run].Samples[i]);
+                Rescored.Add(new PgmlSampleClass(Runs[Run].Samples[i].Values));
+                Rescored[i].Copy(Runs[Run].Samples[i]);
 
                 // The prior argument is null, so the prior term is 0 here. LogProbability then
                 // only holds the newest test's terms, which are all ≤ 0, so its exponential lies
                 // in 0..1.
-                MapProbabilityFormula(rtmp[i], RunsNow, null, settings);
+                MapProbabilityFormula(Rescored[i], RunsNow, null, settings);
             }
 
             // Generate new samples using Metropolis' random-walk algorithm using the weighted sampling techique of Sakai and Fujii 2018
             Random rand = new Random();
 
-            for (i = 0; i < rtmp.Count; i++)
+            for (i = 0; i < Rescored.Count; i++)
             {
                 // acceptance chance proportional to ratio of two posterior probabilities
-                double ChanceAccept = Math.Exp(rtmp[i].LogProbability);
+                double ChanceAccept = Math.Exp(Rescored[i].LogProbability);
 
                 // the number of times to propagate this sample is equal to the number of times a competition succeeds between the sample weight and a random number
                 int Times = 0;
                 // Each unit of weight survives independently with that chance. A sample with
                 // weight 4 and chance 0.5 keeps 2 on average, and any sample can drop to 0.
-                for (int j = 1; j <= rtmp[i].Weight; j++)
+                for (int j = 1; j <= Rescored[i].Weight; j++)
                 {
                     if (rand.NextDouble() < ChanceAccept) Times++;
                 }
-                rtmp[i].Weight = Times;
+                Rescored[i].Weight = Times;
             }
 
             // Move all non-zero-weighted samples into a new list (Type: Run) and then call MCMC()
             Runs[Run + 1].Samples.Clear();
             int FilledCount = 0;
-            for (i = 0; i < rtmp.Count; i++)
+            for (i = 0; i < Rescored.Count; i++)
             {
-                if (rtmp[i].Weight > 0)
+                if (Rescored[i].Weight > 0)
                 {
-                    Runs[Run + 1].Samples.Add(rtmp[i]);
-                    FilledCount += rtmp[i].Weight;
+                    Runs[Run + 1].Samples.Add(Rescored[i]);
+                    FilledCount += Rescored[i].Weight;
                 }
             }
 
@@ -375,11 +375,11 @@ namespace harmonizer_mobile
             }
 
             // Sakai and Fujii 2018 - expand posterior samples using MCMC
-            int err = MCMC(Run + 1, Runs[Run + 1].Samples, Runs, PriorDist, settings, out List<PgmlSampleClass> cl, out double freq, lb, Ks, Angle, F1, K1, D1, F2, K2, D2, progress);
+            int err = MCMC(Run + 1, Runs[Run + 1].Samples, Runs, PriorDist, settings, out List<PgmlSampleClass> NewSamples, out double AcceptanceRate, lb, Ks, Angle, F1, K1, D1, F2, K2, D2, progress);
 
             // The resampled list is replaced by the MCMC output. That output starts from the first
             // surviving sample and keeps its new weights.
-            Runs[Run + 1].Samples = cl;
+            Runs[Run + 1].Samples = NewSamples;
 
             // Incremental Trials Algorithm
             if (err == 0)
@@ -416,16 +416,16 @@ namespace harmonizer_mobile
             int d = StartingSamples[0].Values.Length;
 
             // covariance matrix - from marginal distribution of samples
-            List<double[]> tmp2 = new List<double[]>();
+            List<double[]> AcceptedValues = new List<double[]>();
             // Each sample is repeated Weight times, so the covariance reflects sample weights. The
             // same array reference is added each time, not a copy.
             for (n = 0; n < StartingSamples.Count; n++)
                 for (i = 0; i < StartingSamples[n].Weight; i++)
                 {
-                    tmp2.Add(StartingSamples[n].Values);
+                    AcceptedValues.Add(StartingSamples[n].Values);
                 }
 
-            double[][] covmat = Accord.Statistics.Measures.Covariance(tmp2.ToArray());
+            double[][] covmat = Accord.Statistics.Measures.Covariance(AcceptedValues.ToArray());
 
             // sampled proposition distribution
             List<double> UsedIndices = new List<double>();
@@ -496,29 +496,29 @@ namespace harmonizer_mobile
                     }
                 }
 
-                double[] tmp = new double[NSamplesPerThreadIteration + 1];
-                for (i = 0; i < NSamplesPerThreadIteration; i++) tmp[i] = PropValue[i].LogProbability;
+                double[] Weights = new double[NSamplesPerThreadIteration + 1];
+                for (i = 0; i < NSamplesPerThreadIteration; i++) Weights[i] = PropValue[i].LogProbability;
                 // The last slot holds the current state, so a round that finds nothing better can
                 // simply repeat it.
-                tmp[NSamplesPerThreadIteration] = rSamples[LastIndex].LogProbability;
+                Weights[NSamplesPerThreadIteration] = rSamples[LastIndex].LogProbability;
 
                 double maxProb = double.NegativeInfinity;
                 for (i = 0; i <= NSamplesPerThreadIteration; i++)
                 {
-                    if (tmp[i] > maxProb) maxProb = tmp[i];
+                    if (Weights[i] > maxProb) maxProb = Weights[i];
                 }
                 // Subtracting the largest log probability before exponentiating keeps the best
                 // value at exactly 1. Small values underflow to 0 instead of the whole set doing
                 // so; log values of -800 and -801 become 1 and e^-1.
                 for (i = 0; i <= NSamplesPerThreadIteration; i++)
                 {
-                    tmp[i] = Math.Exp(tmp[i] - maxProb);
+                    Weights[i] = Math.Exp(Weights[i] - maxProb);
                 }
 
                 int[] RandSamples = new int[NSamplesPerThreadIteration];
                 int[] SampleCombo = new int[NSamplesPerThreadIteration];
                 // Returned indices run from 0 to N. The value N stands for the current state.
-                RandSamples = randsample(NSamplesPerThreadIteration, tmp);    // including last sample
+                RandSamples = randsample(NSamplesPerThreadIteration, Weights);    // including last sample
 
                 for (i = 0; i < NSamplesPerThreadIteration; i++) SampleCombo[i] = RandSamples[i];
 
@@ -553,7 +553,7 @@ namespace harmonizer_mobile
                         {
                             // Accepted points are added to the covariance data once per unit of
                             // weight, matching the weighting used at the start.
-                            tmp2.Add(PropNow.Values);
+                            AcceptedValues.Add(PropNow.Values);
                         }
                         rSamples.Add(PropNow);
 
@@ -573,7 +573,7 @@ namespace harmonizer_mobile
                 LastIndex = SampleCombo[SampleCombo.Length - 1];
 
                 // new covariance matrix - from marginal distribution of samples
-                covmat = Accord.Statistics.Measures.Covariance(tmp2.ToArray());
+                covmat = Accord.Statistics.Measures.Covariance(AcceptedValues.ToArray());
             }
 
             // The ratio of distinct kept points to total picks. UsedIndices gains
