@@ -756,31 +756,31 @@ namespace harmonizer_mobile
         public void SelectTestAtProb(PgmlRunClass Run, PgmlSettings settings)
         {
             int i, j, k;
-            int e = Run.Samples[0].StabMap.Length;
-            int y = settings.ApSteps;
+            int SpeedCount = Run.Samples[0].StabMap.Length;
+            int DepthCount = settings.ApSteps;
 
             int Sum = 0;
-            double[,] StabMapPostProbablity = new double[e, y];
+            double[,] StabMapPostProbability = new double[SpeedCount, DepthCount];
 
             for (k = 0; k < Run.Samples.Count; k++)
             {
-                for (i = 0; i < e; i++)
+                for (i = 0; i < SpeedCount; i++)
                 {
-                    for (j = 0; j < y; j++)
+                    for (j = 0; j < DepthCount; j++)
                     {
                         if (Run.Samples[k].StabMap[i] <= j)
                         {
-                            StabMapPostProbablity[i, j] += Run.Samples[k].Weight;
+                            StabMapPostProbability[i, j] += Run.Samples[k].Weight;
                         }
                     }
                 }
                 Sum += Run.Samples[k].Weight;
             }
-            for (i = 0; i < e; i++)
+            for (i = 0; i < SpeedCount; i++)
             {
-                for (j = 0; j < y; j++)
+                for (j = 0; j < DepthCount; j++)
                 {
-                    StabMapPostProbablity[i, j] = 1 - StabMapPostProbablity[i, j] / Sum;
+                    StabMapPostProbability[i, j] = 1 - StabMapPostProbability[i, j] / Sum;
                 }
             }
 
@@ -790,17 +790,17 @@ namespace harmonizer_mobile
             double nnAp;
             double MRR;
             double MaxMRR = 0;
-            for (i = 0; i < e; i++)
+            for (i = 0; i < SpeedCount; i++)
             {
-                for (j = 0; j < y; j++)
+                for (j = 0; j < DepthCount; j++)
                 {
-                    if (StabMapPostProbablity[i, j] > settings.TestSelectionProbability)
+                    if (StabMapPostProbability[i, j] > settings.TestSelectionProbability)
                     {
                         // calculate the MRR and choose speeds and depths with the optimal MRR
 
                         // speed and depth calcs
-                        nnN = settings.RpmMin + (settings.RpmMax - settings.RpmMin) * (i / (double)e);
-                        nnAp = settings.ApMin + (settings.ApMax - settings.ApMin) * (j / (double)y);
+                        nnN = settings.RpmMin + (settings.RpmMax - settings.RpmMin) * (i / (double)SpeedCount);
+                        nnAp = settings.ApMin + (settings.ApMax - settings.ApMin) * (j / (double)DepthCount);
 
                         // Width, chip load and flutes are the same for every cell, so rpm × depth
                         // alone is enough to rank the cells.
@@ -817,8 +817,8 @@ namespace harmonizer_mobile
             }
 
             // speed and depth calcs
-            nnN = settings.RpmMin + (settings.RpmMax - settings.RpmMin) * (OptimalRpm / (double)e);
-            nnAp = settings.ApMin + (settings.ApMax - settings.ApMin) * (OptimalDepth / (double)y);
+            nnN = settings.RpmMin + (settings.RpmMax - settings.RpmMin) * (OptimalRpm / (double)SpeedCount);
+            nnAp = settings.ApMin + (settings.ApMax - settings.ApMin) * (OptimalDepth / (double)DepthCount);
 
             // calculate the material removal rate (MRR)
             MRR = nnN * nnAp * settings.Cut.WidthOfCut * settings.Cut.ChipLoad * settings.Tool.Flutes;
